@@ -227,7 +227,7 @@ internal static class ElriviaToggle
             ((Behaviour)elrivia).enabled = true;
 
             // Brings the theme opacity up to date, including changes made while off.
-            ThemeOpacity.Reapply(force: true);
+            ThemeOpacity.Reapply(notify: true);
 
             Tell(OnMessage);
         }

@@ -400,8 +400,8 @@ namespace VelviTra
                 Color.white, "Dot colour for food with a fairly even split.");
 
             // Applied on its own Harmony id and before the early return, so food dots also work
-            // without the overhaul; PatchAll with a type applies only that class's patches.
-            new Harmony(Guid + ".fooddots").PatchAll(typeof(FoodDotPatch));
+            // without the overhaul; the class processor applies only that class's patches.
+            new Harmony(Guid + ".fooddots").CreateClassProcessor(typeof(FoodDotPatch)).Patch();
 
             // Without the overhaul, nothing below runs: no feature patches, no input components,
             // and ElriviaOn and ElriviaKey stay unbound.

@@ -1,0 +1,491 @@
+// Stand-in for the game Valheim (global namespace, as the game's own assembly has it): the player,
+// the inventory screen, chests, the HUD messages, the map and its table, the console and the
+// store, each doing its plain work in one process that stands in for the network.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using Object = UnityEngine.Object;
+
+public struct Vector2i
+{
+    public int x, y;
+    public Vector2i(int x, int y) { this.x = x; this.y = y; }
+}
+
+public static class StringExtensionMethods
+{
+    // The same number on every machine for the same text.
+    public static int GetStableHashCode(this string text)
+    {
+        unchecked
+        {
+            int hash = (int)2166136261;
+            foreach (char c in text) hash = (hash ^ c) * 16777619;
+            return hash;
+        }
+    }
+}
+
+public static class Utils
+{
+    public static string GetPrefabName(GameObject go) => go.name.Replace("(Clone)", "").Trim();
+}
+
+// The game's start: builds the screens, the player and the world's objects.
+public class Game : MonoBehaviour
+{
+    public static Game instance;
+    public static int m_worldLevel;
+
+    // The screen every window sits in, 1920 by 1080 with its origin at the bottom left.
+    public RectTransform m_gui;
+
+    private void Awake()
+    {
+        instance = this;
+        Localization.instance = new Localization();
+        m_gui = Gui.Rect("GUI", null, typeof(Canvas));
+        m_gui.sizeDelta = new Vector2(1920f, 1080f);
+        m_gui.anchoredPosition = new Vector2(960f, 540f);
+        new GameObject("Player").AddComponent<Player>();
+        Gui.Rect("HUD", m_gui).gameObject.AddComponent<MessageHud>();
+        Gui.Rect("Inventory_screen", m_gui).gameObject.AddComponent<InventoryGui>();
+    }
+}
+
+// Small helpers the game's screens are built with.
+public static class Gui
+{
+    public static RectTransform Rect(string name, Transform parent, params Type[] components)
+    {
+        var go = new GameObject(name, new[] { typeof(RectTransform) }.Concat(components).ToArray());
+        go.transform.SetParent(parent, false);
+        return (RectTransform)go.transform;
+    }
+
+    public static RectTransform Stretch(RectTransform rt)
+    {
+        rt.anchorMin = Vector2.zero;
+        rt.anchorMax = Vector2.one;
+        rt.sizeDelta = Vector2.zero;
+        return rt;
+    }
+
+    public static TMP_Text Text(string name, Transform parent, string text, float size = 18f)
+    {
+        var t = Rect(name, parent).gameObject.AddComponent<TextMeshProUGUI>();
+        t.text = text;
+        t.fontSize = size;
+        return t;
+    }
+}
+
+public class Localization
+{
+    public static Localization instance;
+
+    // "$name" tokens are shown without their sign, the rest as it is.
+    public string Localize(string text) => text?.Replace("$", "");
+}
+
+public static class ZInput
+{
+    private static readonly Dictionary<string, KeyCode> buttons = new() { ["Use"] = KeyCode.E, ["Inventory"] = KeyCode.Tab };
+
+    public static bool GetButtonDown(string name) => buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyDown(key);
+}
+
+public class MessageHud : MonoBehaviour
+{
+    public enum MessageType { TopLeft = 1, Center = 2 }
+
+    public static MessageHud instance;
+    // The messages at the top left, newest last.
+    public RectTransform m_messageList;
+
+    private void Awake()
+    {
+        instance = this;
+        m_messageList = Gui.Rect("TopLeftMessages", transform);
+    }
+
+    public void ShowMessage(MessageType type, string text) => Gui.Text("Message", m_messageList, text);
+}
+
+public class ObjectDB
+{
+    // name, type, health, stamina, eitr
+    private static readonly (string, ItemDrop.ItemData.ItemType, float, float, float)[] items =
+    {
+        ("CookedMeat", ItemDrop.ItemData.ItemType.Consumable, 30, 10, 0),
+        ("Honey", ItemDrop.ItemData.ItemType.Consumable, 8, 35, 0),
+        ("YggdrasilPorridge", ItemDrop.ItemData.ItemType.Consumable, 27, 13, 80),
+        ("MushroomMagecap", ItemDrop.ItemData.ItemType.Consumable, 25, 25, 25),
+        ("SwordIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, 0, 0, 0),
+        ("Wood", ItemDrop.ItemData.ItemType.Material, 0, 0, 0),
+    };
+
+    // A new item of that prefab, as one picked up.
+    public static ItemDrop.ItemData Item(string name, int stack = 1)
+    {
+        var (n, type, health, stamina, eitr) = items.First(i => i.Item1 == name);
+        var drop = new GameObject(n).AddComponent<ItemDrop>();
+        drop.gameObject.SetActive(false);
+        drop.m_itemData.m_shared = new ItemDrop.ItemData.SharedData
+        {
+            m_name = "$item_" + n.ToLowerInvariant(), m_itemType = type, m_food = health, m_foodStamina = stamina, m_foodEitr = eitr,
+            m_maxStackSize = type == ItemDrop.ItemData.ItemType.Consumable || type == ItemDrop.ItemData.ItemType.Material ? 50 : 1,
+            m_maxDurability = 100, m_durabilityPerLevel = 50, m_weight = 1
+        };
+        drop.m_itemData.m_dropPrefab = drop.gameObject;
+        ItemDrop.ItemData item = drop.m_itemData.Clone();
+        item.m_stack = stack;
+        return item;
+    }
+}
+
+public class ItemDrop : MonoBehaviour
+{
+    public ItemData m_itemData = new();
+
+    public class ItemData
+    {
+        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Helmet, Chest, Shoulder, Utility }
+
+        public SharedData m_shared;
+        public int m_quality = 1;
+        public int m_stack = 1;
+        public Vector2i m_gridPos;
+        public GameObject m_dropPrefab;
+
+        public ItemData Clone() => (ItemData)MemberwiseClone();
+
+        public class SharedData
+        {
+            public string m_name;
+            public ItemType m_itemType;
+            public float m_food, m_foodStamina, m_foodEitr;
+            public int m_maxStackSize = 1;
+            public float m_maxDurability, m_durabilityPerLevel, m_weight;
+            public int m_maxQuality = 4;
+        }
+
+        // "Label: value" lines of the item's stats at that quality.
+        public static string GetTooltip(ItemData item, int qualityLevel, bool crafting, int worldLevel, int stackOverride = -1, bool showPrice = false)
+        {
+            SharedData s = item.m_shared;
+            var lines = new List<string> { "$item_weight: " + s.m_weight.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) };
+            if (s.m_food > 0 || s.m_foodStamina > 0 || s.m_foodEitr > 0)
+                lines.Add($"$item_food_health: {s.m_food}\n$item_food_stamina: {s.m_foodStamina}\n$item_food_eitr: {s.m_foodEitr}");
+            else if (s.m_maxDurability > 0)
+                lines.Add("$item_durability: " + (s.m_maxDurability + Math.Max(0, qualityLevel - 1) * s.m_durabilityPerLevel));
+            lines.Add("$item_quality: " + qualityLevel);
+            return string.Join("\n", lines);
+        }
+    }
+}
+
+public class Inventory
+{
+    private readonly List<ItemDrop.ItemData> items = new();
+    public int m_width, m_height;
+
+    public Inventory(int width, int height) { m_width = width; m_height = height; }
+
+    public int GetWidth() => m_width;
+    public int GetHeight() => m_height;
+    public List<ItemDrop.ItemData> GetAllItems() => items;
+    public ItemDrop.ItemData GetItemAt(int x, int y) => items.FirstOrDefault(i => i.m_gridPos.x == x && i.m_gridPos.y == y);
+
+    // Stacks onto a stack of the same item first, then takes the first free slot.
+    public bool AddItem(ItemDrop.ItemData item)
+    {
+        ItemDrop.ItemData stack = items.FirstOrDefault(i => i.m_shared.m_name == item.m_shared.m_name && i.m_stack + item.m_stack <= i.m_shared.m_maxStackSize);
+        if (stack != null) { stack.m_stack += item.m_stack; return true; }
+        for (int y = 0; y < m_height; y++)
+            for (int x = 0; x < m_width; x++)
+                if (GetItemAt(x, y) == null) { item.m_gridPos = new Vector2i(x, y); items.Add(item); return true; }
+        return false;
+    }
+
+    public bool RemoveItem(ItemDrop.ItemData item) => items.Remove(item);
+    public bool HaveItem(string name) => items.Any(i => i.m_shared.m_name == name);
+    public int CountItems(string name) => items.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
+}
+
+public class Character : MonoBehaviour { }
+
+public class Humanoid : Character
+{
+    protected Inventory m_inventory = new(8, 4);
+
+    public Inventory GetInventory() => m_inventory;
+}
+
+public class Player : Humanoid
+{
+    public static Player m_localPlayer;
+    private static long nextID = 1001;
+    private long m_playerID = nextID++;
+
+    private void Awake() => m_localPlayer = this;
+
+    public long GetPlayerID() => m_playerID;
+    public CraftingStation GetCurrentCraftingStation() => null;
+}
+
+public class InventoryElement
+{
+    public GameObject m_go;
+    public Image m_icon;
+    public Vector2i Position;
+}
+
+public class InventoryGrid : MonoBehaviour
+{
+    private const float SlotSize = 70f;
+
+    public RectTransform m_gridRoot;
+    private List<InventoryElement> m_elements = new();
+    private Inventory m_inventory;
+
+    private void Awake() => m_gridRoot = Gui.Rect("Root", transform);
+
+    public void SetInventory(Inventory inventory) => m_inventory = inventory;
+    public Inventory GetInventory() => m_inventory;
+
+    // A slot per cell of the inventory, its icon showing the item there.
+    public void UpdateGui(Player player, ItemDrop.ItemData dragItem)
+    {
+        int w = m_inventory.GetWidth(), h = m_inventory.GetHeight();
+        m_gridRoot.sizeDelta = new Vector2(w * SlotSize, h * SlotSize);
+        if (m_elements.Count != w * h)
+        {
+            foreach (InventoryElement e in m_elements) Object.Destroy(e.m_go);
+            m_elements.Clear();
+            for (int y = 0; y < h; y++)
+                for (int x = 0; x < w; x++)
+                {
+                    RectTransform slot = Gui.Rect("Slot", m_gridRoot);
+                    slot.anchorMin = slot.anchorMax = slot.pivot = new Vector2(0f, 1f);
+                    slot.sizeDelta = new Vector2(SlotSize - 6f, SlotSize - 6f);
+                    slot.anchoredPosition = new Vector2(x * SlotSize, -y * SlotSize);
+                    Image icon = Gui.Rect("icon", slot, typeof(Image)).GetComponent<Image>();
+                    Gui.Stretch(icon.rectTransform);
+                    m_elements.Add(new InventoryElement { m_go = slot.gameObject, m_icon = icon, Position = new Vector2i(x, y) });
+                }
+        }
+        foreach (InventoryElement e in m_elements)
+        {
+            ItemDrop.ItemData item = m_inventory.GetItemAt(e.Position.x, e.Position.y);
+            e.m_icon.gameObject.SetActive(item != null);
+            e.m_icon.name = item != null ? "icon" : "icon";
+        }
+    }
+
+    // The item in the slot the pointer is over, if any.
+    public ItemDrop.ItemData m_hovered;
+}
+
+public class InventoryGui : MonoBehaviour
+{
+    public static InventoryGui instance;
+
+    public RectTransform m_root;
+    public RectTransform m_player;
+    public InventoryGrid m_playerGrid;
+    public InventoryGrid m_containerGrid;
+    public TMP_Text m_itemCraftType;
+    public Button m_variantButton;
+    public VariantDialog m_variantDialog;
+    public Container m_currentContainer;
+    private bool visible;
+
+    private void Awake()
+    {
+        instance = this;
+        m_root = Gui.Stretch(Gui.Rect("root", transform));
+        m_player = Gui.Rect("Player", m_root);
+        m_player.sizeDelta = new Vector2(580f, 320f);
+        m_player.anchoredPosition = new Vector2(-300f, 100f);
+        m_playerGrid = Gui.Rect("PlayerGrid", m_player).gameObject.AddComponent<InventoryGrid>();
+        m_playerGrid.SetInventory(Player.m_localPlayer.GetInventory());
+        RectTransform crafting = Gui.Rect("Crafting", m_root);
+        m_itemCraftType = Gui.Text("craftType", crafting, "");
+        m_variantButton = Gui.Rect("VariantButton", crafting).gameObject.AddComponent<Button>();
+        m_variantDialog = Gui.Rect("VariantDialog", crafting).gameObject.AddComponent<VariantDialog>();
+        m_variantDialog.gameObject.SetActive(false);
+        m_root.gameObject.SetActive(false);
+    }
+
+    public static bool IsVisible() => instance != null && instance.visible;
+
+    public void Show(Container container)
+    {
+        visible = true;
+        m_currentContainer = container;
+        m_root.gameObject.SetActive(true);
+    }
+
+    public void Hide()
+    {
+        visible = false;
+        m_currentContainer = null;
+        m_root.gameObject.SetActive(false);
+    }
+
+    private void Update()
+    {
+        if (!visible) return;
+        Player player = Player.m_localPlayer;
+        UpdateRecipe(player, 0.02f);
+        m_playerGrid.UpdateGui(player, null);
+    }
+
+    public void UpdateRecipe(Player player, float dt) { }
+
+    public bool InUpradeTab() => false;
+
+    public void OnShowVariantSelection() => m_variantDialog.gameObject.SetActive(true);
+}
+
+public class VariantDialog : MonoBehaviour { }
+
+public class ZDO
+{
+    private readonly Dictionary<int, object> values = new();
+
+    public bool GetBool(int hash, bool defaultValue = false) => values.TryGetValue(hash, out object v) ? (bool)v : defaultValue;
+    public void Set(int hash, bool value) => values[hash] = value;
+    public string GetString(string name, string defaultValue = "") => values.TryGetValue(name.GetStableHashCode(), out object v) ? (string)v : defaultValue;
+    public void Set(string name, string value) => values[name.GetStableHashCode()] = value;
+    public void Set(string name, bool value) => values[name.GetStableHashCode()] = value;
+}
+
+public class ZNetView : MonoBehaviour
+{
+    private ZDO m_zdo = new();
+    private readonly Dictionary<string, Action<long, object>> rpcs = new();
+
+    public bool IsValid() => m_zdo != null;
+    public ZDO GetZDO() => m_zdo;
+    // One process stands in for the network, so this client owns everything.
+    public bool IsOwner() => true;
+
+    public void Register<T>(string name, Action<long, T> handler) => rpcs[name] = (sender, arg) => handler(sender, (T)arg);
+
+    // Runs on the owner, which is this process.
+    public void InvokeRPC(string name, params object[] parameters)
+    {
+        if (rpcs.TryGetValue(name, out var rpc)) rpc(Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L, parameters.FirstOrDefault());
+    }
+}
+
+public class Piece : MonoBehaviour
+{
+    public long m_creator;
+
+    public long GetCreator() => m_creator;
+}
+
+public class Container : MonoBehaviour
+{
+    private ZNetView m_nview;
+    public Inventory m_inventory = new(5, 2);
+
+    private void Awake() => m_nview = GetComponent<ZNetView>();
+
+    public Inventory GetInventory() => m_inventory;
+
+    // The owner's answer to the player asking to open the chest.
+    private void RPC_OpenResponse(long uid, bool granted)
+    {
+        if (granted) InventoryGui.instance.Show(this);
+    }
+}
+
+public class Console : MonoBehaviour
+{
+    public static Console instance;
+    public RectTransform m_chatWindow;
+}
+
+public class UITooltip : MonoBehaviour
+{
+    // The tooltip object now shown.
+    private static GameObject m_tooltip;
+}
+
+public class StoreGui : MonoBehaviour
+{
+    private List<GameObject> m_itemList = new();
+    private Trader m_trader;
+
+    private void FillList() { }
+}
+
+public class Trader : MonoBehaviour
+{
+    public List<TradeItem> m_items = new();
+
+    public List<TradeItem> GetAvailableItems() => m_items;
+
+    public class TradeItem
+    {
+        public ItemDrop m_prefab;
+        public int m_stack = 1;
+    }
+}
+
+public class Switch : MonoBehaviour { }
+
+public class Minimap : MonoBehaviour
+{
+    public static Minimap instance;
+    private List<PinData> m_pins = new();
+
+    public enum PinType { Icon0, Icon1, Icon2, Icon3, Icon4 }
+
+    public class PinData
+    {
+        public string m_name;
+        public PinType m_type;
+        public Vector3 m_pos;
+        public bool m_save;
+        public long m_ownerID;
+    }
+}
+
+public class MapTable : MonoBehaviour
+{
+    private ZNetView m_nview;
+
+    public void Start() { }
+    public bool OnWrite(Switch caller, Humanoid user, ItemDrop.ItemData item) => false;
+    public bool OnRead(Switch caller, Humanoid user, ItemDrop.ItemData item, bool showMessage) => false;
+}
+
+public class Location : MonoBehaviour
+{
+    public static Location GetLocation(Vector3 point, bool checkDungeons = true) => null;
+}
+
+public class CraftingStation : MonoBehaviour
+{
+    public string m_name;
+    public Sprite m_icon;
+
+    public int GetLevel(bool checkExtensions = true) => 1;
+}
+
+public class Recipe
+{
+    public CraftingStation m_craftingStation;
+    public int m_minStationLevel = 1;
+
+    public CraftingStation GetRequiredStation(int quality) => m_craftingStation;
+    public int GetRequiredStationLevel(int quality) => m_minStationLevel + Math.Max(0, quality - 1);
+}
