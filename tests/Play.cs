@@ -50,13 +50,15 @@ public static class Play
     // in VelviTra's settings file beforehand.
     public static void Start(string[] mods, params string[] settings)
     {
-        string root = Path.Combine(Path.GetTempPath(), "velvitra-tests", Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Path.Combine(root, "config"));
-        File.WriteAllLines(Path.Combine(root, "config", VelviTra.VelviTraPlugin.Guid + ".cfg"),
+        File.WriteAllLines(Path.Combine(Config, VelviTra.VelviTraPlugin.Guid + ".cfg"),
             settings.SelectMany(s => new[] { s.Substring(0, s.IndexOf(']') + 1), s.Substring(s.IndexOf(']') + 1) }));
-        Example.Start(root, mods);
+        Example.Start(Path.GetDirectoryName(Config), mods);
         Host.Frame();
     }
+
+    // The BepInEx config folder of this game, there before it starts.
+    public static readonly string Config =
+        Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "velvitra-tests", Guid.NewGuid().ToString("N"), "config")).FullName;
 
     public static string SettingsFile => File.ReadAllText(Path.Combine(BepInEx.Paths.ConfigPath, VelviTra.VelviTraPlugin.Guid + ".cfg"));
 
@@ -66,10 +68,19 @@ public static class Play
     public static void Set(string section, string key, object value) =>
         Chainloader.PluginInfos[VelviTra.VelviTraPlugin.Guid].Instance.Config[section, key].BoxedValue = value;
 
+    public static string[] Messages => MessageHud.instance.m_messageList.GetComponentsInChildren<TMPro.TMP_Text>().Select(t => t.text).ToArray();
+
+    public static RectTransform Shown(string name) => GameObject.Find(name)?.transform as RectTransform;
+
     public static Player Me => Player.m_localPlayer;
 
     public static void PickUp(params string[] items)
     {
         foreach (string item in items) Me.GetInventory().AddItem(ObjectDB.Item(item));
+    }
+
+    public static void Eat(params string[] items)
+    {
+        foreach (string item in items) Me.EatFood(Me.GetInventory().GetAllItems().First(i => i.m_shared.m_name == "$item_" + item.ToLowerInvariant()));
     }
 }

@@ -76,6 +76,9 @@ namespace UnityEngine
 
         private GameObject(bool copy) { all.Add(this); }
 
+        // The first active object of that name.
+        public static GameObject Find(string name) => all.FirstOrDefault(g => g.name == name && g.activeInHierarchy);
+
         public Transform transform => (Transform)components[0];
         public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);

@@ -231,9 +231,28 @@ public class Player : Humanoid
     private static long nextID = 1001;
     private long m_playerID = nextID++;
 
+    private readonly List<Food> m_foods = new();
+
     private void Awake() => m_localPlayer = this;
 
     public long GetPlayerID() => m_playerID;
+    public List<Food> GetFoods() => m_foods;
+    public float GetMaxEitr() => m_foods.Sum(f => f.m_item.m_shared.m_foodEitr);
+
+    // Eats one of the stack, if fewer than three foods are eaten.
+    public bool EatFood(ItemDrop.ItemData item)
+    {
+        if (m_foods.Count >= 3 || m_foods.Any(f => f.m_item.m_shared.m_name == item.m_shared.m_name)) return false;
+        m_foods.Add(new Food { m_item = item, m_time = 1200f });
+        if (--item.m_stack <= 0) m_inventory.RemoveItem(item);
+        return true;
+    }
+
+    public class Food
+    {
+        public ItemDrop.ItemData m_item;
+        public float m_time;
+    }
     public CraftingStation GetCurrentCraftingStation() => null;
 }
 
@@ -311,6 +330,7 @@ public class InventoryGui : MonoBehaviour
         m_player = Gui.Rect("Player", m_root);
         m_player.sizeDelta = new Vector2(580f, 320f);
         m_player.anchoredPosition = new Vector2(-300f, 100f);
+        Gui.Stretch(Gui.Rect("Bkg", m_player, typeof(Image)));
         m_playerGrid = Gui.Rect("PlayerGrid", m_player).gameObject.AddComponent<InventoryGrid>();
         m_playerGrid.SetInventory(Player.m_localPlayer.GetInventory());
         RectTransform crafting = Gui.Rect("Crafting", m_root);
