@@ -13,7 +13,7 @@ namespace VelviTra
     // With Ross Portals not installed there's nothing to ask, and every Elrivia marker keeps showing.
     internal static class RossPortalsMap
     {
-        internal const string RossPortalsGuid = "com.example.rossportals";
+        internal const string RossPortalsGuid = "com.rossdwest.rossportals";
 
         private static bool? loaded;
 

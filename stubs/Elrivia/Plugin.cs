@@ -21,6 +21,7 @@ namespace Elrivia.UI
         internal Theme _theme;
         private Harmony _harmony;
         private HudView _hud;
+        private MapView _map;
 
         private void Awake()
         {
@@ -39,12 +40,15 @@ namespace Elrivia.UI
         {
             if (_hud != null) return;
             _hud = new HudView();
+            _map = new MapView();
             ExtraRows.Apply();
         }
 
         private void Update()
         {
             _hud?.Tick();
+            OreScout.Tick(Player.m_localPlayer);
+            _map?.Tick();
             Deeds.Model.Tick(Player.m_localPlayer);
         }
 
@@ -64,6 +68,7 @@ namespace Elrivia.UI
             InventoryStyle.Remove();
             Root.Destroy();
             _hud = null;
+            _map = null;
             Deeds.Model.Earned -= OnEarned;
         }
 

@@ -43,6 +43,9 @@ namespace UnityEngine
             else if (o is Component c && !(c is Transform)) { c.gameObject.components.Remove(c); c.Remove(); }
         }
 
+        public static T[] FindObjectsOfType<T>() where T : Component =>
+            GameObject.all.Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<T>()).Where(c => !c.destroyed).ToArray();
+
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
 
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object

@@ -35,7 +35,7 @@ public static class Utils
 }
 
 // The game's start: builds the screens, the player and the world's objects.
-public class Game : MonoBehaviour
+public partial class Game : MonoBehaviour
 {
     public static Game instance;
     public static int m_worldLevel;
@@ -51,12 +51,14 @@ public class Game : MonoBehaviour
         m_gui.sizeDelta = new Vector2(1920f, 1080f);
         m_gui.anchoredPosition = new Vector2(960f, 540f);
         new GameObject("Player").AddComponent<Player>();
+        new GameObject("_Minimap").AddComponent<Minimap>();
+        World();
         Gui.Rect("HUD", m_gui).gameObject.AddComponent<MessageHud>();
         Gui.Rect("Inventory_screen", m_gui).gameObject.AddComponent<InventoryGui>();
     }
 }
 
-// Small helpers the game's screens are built with.
+// Small helpers the game's screens and world are built with.
 public static class Gui
 {
     public static RectTransform Rect(string name, Transform parent, params Type[] components)
@@ -80,6 +82,31 @@ public static class Gui
         t.text = text;
         t.fontSize = size;
         return t;
+    }
+}
+
+public partial class Game
+{
+    // The world's places and pieces, along the x axis from the player at 0.
+    private void World()
+    {
+        foreach (var (prefab, x, kind, name) in new[] { ("Crypt4", 100f, 2, ""), ("Crypt2", 200f, 2, ""), ("Crypt4", 300f, 2, ""),
+                     ("Ruin3", 400f, 2, ""), ("MountainCave02", 500f, 2, "Frost Hollow"), ("CopperDeposit", 600f, 1, "") })
+        {
+            Location location = Piece(prefab, x, typeof(Location)).GetComponent<Location>();
+            location.m_pinKind = kind;
+            location.m_pinName = name;
+        }
+        Piece("MapTable", 0f, typeof(ZNetView), typeof(MapTable));
+        foreach (var (tag, x) in new[] { ("Home", 10f), ("Mine", 20f) }) Piece("portal_wood", x, typeof(ZNetView), typeof(TeleportWorld)).GetComponent<ZNetView>().GetZDO().Set("tag", tag);
+        Piece("bed", 30f, typeof(ZNetView), typeof(Bed)).GetComponent<ZNetView>().GetZDO().Set("tag", "Bed");
+    }
+
+    public static GameObject Piece(string prefab, float x, params Type[] components)
+    {
+        var go = new GameObject(prefab + "(Clone)", components);
+        go.transform.position = new Vector3(x, 0f, 0f);
+        return go;
     }
 }
 
@@ -477,21 +504,73 @@ public class Minimap : MonoBehaviour
         public bool m_save;
         public long m_ownerID;
     }
+
+    private void Awake() => instance = this;
+
+    public List<PinData> GetPins() => m_pins;
+
+    public PinData AddPin(Vector3 pos, PinType type, string name, bool save, long ownerID = 0L)
+    {
+        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_ownerID = ownerID };
+        m_pins.Add(pin);
+        return pin;
+    }
+
+    public void RemovePin(PinData pin) => m_pins.Remove(pin);
 }
 
+// A cartography table: writes the player's own pins to its ZDO and reads them back as plain pins.
 public class MapTable : MonoBehaviour
 {
+    private const string Data = "pins";
     private ZNetView m_nview;
 
+    private void Awake() => m_nview = GetComponent<ZNetView>();
+
     public void Start() { }
-    public bool OnWrite(Switch caller, Humanoid user, ItemDrop.ItemData item) => false;
-    public bool OnRead(Switch caller, Humanoid user, ItemDrop.ItemData item, bool showMessage) => false;
+
+    public bool OnWrite(Switch caller, Humanoid user, ItemDrop.ItemData item)
+    {
+        var lines = m_nview.GetZDO().GetString(Data, "").Split(';', StringSplitOptions.RemoveEmptyEntries).ToList();
+        foreach (Minimap.PinData pin in Minimap.instance.GetPins().Where(p => p.m_save && p.m_ownerID == 0L))
+            lines.Add(string.Join("|", pin.m_pos.x, pin.m_pos.z, (int)pin.m_type, pin.m_name, ((Player)user).GetPlayerID()));
+        m_nview.GetZDO().Set(Data, string.Join(";", lines.Distinct()));
+        return true;
+    }
+
+    public bool OnRead(Switch caller, Humanoid user, ItemDrop.ItemData item, bool showMessage)
+    {
+        foreach (string line in m_nview.GetZDO().GetString(Data, "").Split(';', StringSplitOptions.RemoveEmptyEntries))
+        {
+            string[] p = line.Split('|');
+            var pos = new Vector3(float.Parse(p[0]), 0f, float.Parse(p[1]));
+            if (Minimap.instance.GetPins().Any(o => Vector3.Distance(o.m_pos, pos) < 1f)) continue;
+            Minimap.instance.AddPin(pos, (Minimap.PinType)int.Parse(p[2]), p[3], true, long.Parse(p[4]));
+        }
+        return true;
+    }
 }
 
+// A place in the world the game generated, such as a dungeon's entrance.
 public class Location : MonoBehaviour
 {
-    public static Location GetLocation(Vector3 point, bool checkDungeons = true) => null;
+    private const float Radius = 20f;
+    private static readonly List<Location> all = new();
+    // What a scout makes of it: the kind of pin, and its own name if it has one.
+    public int m_pinKind = 2;
+    public string m_pinName = "";
+
+    private void Awake() => all.Add(this);
+
+    public static List<Location> GetAll() => all.Where(l => l != null).ToList();
+
+    public static Location GetLocation(Vector3 point, bool checkDungeons = true) =>
+        GetAll().FirstOrDefault(l => Vector3.Distance(l.transform.position, point) < Radius);
 }
+
+public class TeleportWorld : MonoBehaviour { }
+
+public class Bed : MonoBehaviour { }
 
 public class CraftingStation : MonoBehaviour
 {

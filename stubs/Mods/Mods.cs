@@ -1,4 +1,4 @@
-// Stand-ins for the mods VelviTra only looks for by GUID: each is a plugin and nothing more.
+// Stand-ins for the mods VelviTra only looks for by GUID: each is a plugin and little more.
 using BepInEx;
 
 namespace AzuCraftyBoxes
@@ -15,6 +15,11 @@ namespace DvergerAutomation
 
 namespace RossPortals
 {
+    // Also what its portal menu does to hide a portal from the map.
     [BepInPlugin("com.rossdwest.rossportals", "RossPortals", "1.0.0")]
-    public class RossPortalsPlugin : BaseUnityPlugin { }
+    public class RossPortalsPlugin : BaseUnityPlugin
+    {
+        public static void HideFromMap(TeleportWorld portal) =>
+            portal.GetComponent<ZNetView>().GetZDO().Set("RossPortals_ShowOnMap".GetStableHashCode(), false);
+    }
 }
