@@ -22,11 +22,14 @@ namespace Elrivia.UI
         private Harmony _harmony;
         private HudView _hud;
         private MapView _map;
+        private CraftView _craft;
+        internal ConfigEntry<bool> CraftFromChests;
 
         private void Awake()
         {
             Instance = this;
             Cfg.Bind(Config);
+            CraftFromChests = Config.Bind("Chests", "CraftFromChests", true, "Craft with what nearby chests hold.");
             _theme = new Theme(Paths.ConfigPath);
             Fonts.Load(Paths.CachePath);
             Root.Create(_theme);
@@ -41,6 +44,7 @@ namespace Elrivia.UI
             if (_hud != null) return;
             _hud = new HudView();
             _map = new MapView();
+            _craft = new CraftView();
             ExtraRows.Apply();
         }
 
@@ -49,15 +53,18 @@ namespace Elrivia.UI
             _hud?.Tick();
             OreScout.Tick(Player.m_localPlayer);
             _map?.Tick();
+            _craft?.Tick();
             Deeds.Model.Tick(Player.m_localPlayer);
         }
 
-        // Elrivia's patches on the game: its styled inventory screen.
+        // Elrivia's patches on the game: its styled inventory screen and its crafting window.
         private void Patch(bool first)
         {
             _harmony ??= new Harmony("elrivia.ui");
             _harmony.Patch(AccessTools.Method(typeof(InventoryGui), nameof(InventoryGui.Show)),
                 postfix: new HarmonyMethod(typeof(InventoryStyle), nameof(InventoryStyle.Apply)));
+            _harmony.Patch(AccessTools.Method(typeof(InventoryGui), nameof(InventoryGui.UpdateRecipe)),
+                postfix: new HarmonyMethod(typeof(CraftView), nameof(CraftView.AfterUpdateRecipe)));
             if (first) Logger.LogInfo("Elrivia UI is on");
         }
 
@@ -69,6 +76,7 @@ namespace Elrivia.UI
             Root.Destroy();
             _hud = null;
             _map = null;
+            _craft = CraftView.Current = null;
             Deeds.Model.Earned -= OnEarned;
         }
 

@@ -100,6 +100,14 @@ public partial class Game
         Piece("MapTable", 0f, typeof(ZNetView), typeof(MapTable));
         foreach (var (tag, x) in new[] { ("Home", 10f), ("Mine", 20f) }) Piece("portal_wood", x, typeof(ZNetView), typeof(TeleportWorld)).GetComponent<ZNetView>().GetZDO().Set("tag", tag);
         Piece("bed", 30f, typeof(ZNetView), typeof(Bed)).GetComponent<ZNetView>().GetZDO().Set("tag", "Bed");
+        foreach (var (prefab, name, level, x) in new[] { ("forge", "$piece_forge", 1, 40f), ("piece_workbench", "$piece_workbench", 2, 50f) })
+        {
+            var station = Piece(prefab, x, typeof(CraftingStation)).GetComponent<CraftingStation>();
+            station.m_name = name;
+            station.m_level = level;
+            station.m_icon = Sprite.Create(new Texture2D(1, 1, TextureFormat.RGBA32, false), new Rect(0, 0, 1, 1), Vector2.zero);
+            station.m_icon.name = prefab;
+        }
     }
 
     public static GameObject Piece(string prefab, float x, params Type[] components)
@@ -114,8 +122,15 @@ public class Localization
 {
     public static Localization instance;
 
-    // "$name" tokens are shown without their sign, the rest as it is.
-    public string Localize(string text) => text?.Replace("$", "");
+    private static readonly Dictionary<string, string> words = new()
+    {
+        ["$item_weight"] = "Weight", ["$item_durability"] = "Durability", ["$item_quality"] = "Quality", ["$item_food_health"] = "Health",
+        ["$item_food_stamina"] = "Stamina", ["$item_food_eitr"] = "Eitr", ["$piece_forge"] = "Forge", ["$piece_workbench"] = "Workbench",
+    };
+
+    // Known "$name" tokens in the player's language; others are shown without their sign.
+    public string Localize(string text) =>
+        text == null ? null : System.Text.RegularExpressions.Regex.Replace(text, @"\$[a-z_]+", m => words.TryGetValue(m.Value, out string w) ? w : m.Value.Substring(1));
 }
 
 public static class ZInput
@@ -142,36 +157,64 @@ public class MessageHud : MonoBehaviour
     public void ShowMessage(MessageType type, string text) => Gui.Text("Message", m_messageList, text);
 }
 
-public class ObjectDB
+public static class ObjectDB
 {
+    private const ItemDrop.ItemData.ItemType Food = ItemDrop.ItemData.ItemType.Consumable, Stuff = ItemDrop.ItemData.ItemType.Material;
+
     // name, type, health, stamina, eitr
     private static readonly (string, ItemDrop.ItemData.ItemType, float, float, float)[] items =
     {
-        ("CookedMeat", ItemDrop.ItemData.ItemType.Consumable, 30, 10, 0),
-        ("Honey", ItemDrop.ItemData.ItemType.Consumable, 8, 35, 0),
-        ("YggdrasilPorridge", ItemDrop.ItemData.ItemType.Consumable, 27, 13, 80),
-        ("MushroomMagecap", ItemDrop.ItemData.ItemType.Consumable, 25, 25, 25),
-        ("SwordIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, 0, 0, 0),
-        ("Wood", ItemDrop.ItemData.ItemType.Material, 0, 0, 0),
+        ("CookedMeat", Food, 30, 10, 0), ("Honey", Food, 8, 35, 0), ("YggdrasilPorridge", Food, 27, 13, 80), ("MushroomMagecap", Food, 25, 25, 25),
+        ("SwordIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, 0, 0, 0), ("CapeLinen", ItemDrop.ItemData.ItemType.Shoulder, 0, 0, 0),
+        ("ShieldWood", ItemDrop.ItemData.ItemType.Shield, 0, 0, 0), ("HelmetBronze", ItemDrop.ItemData.ItemType.Helmet, 0, 0, 0),
+        ("Wood", Stuff, 0, 0, 0), ("Iron", Stuff, 0, 0, 0), ("LinenThread", Stuff, 0, 0, 0), ("Silver", Stuff, 0, 0, 0),
+        ("LeatherScraps", Stuff, 0, 0, 0), ("Resin", Stuff, 0, 0, 0), ("Flint", Stuff, 0, 0, 0), ("CopperOre", Stuff, 0, 0, 0), ("Coal", Stuff, 0, 0, 0),
     };
+
+    private static readonly Dictionary<string, ItemDrop> prefabs = new();
+    private static List<Recipe> recipes;
+
+    public static ItemDrop Prefab(string name)
+    {
+        if (prefabs.TryGetValue(name, out ItemDrop prefab)) return prefab;
+        var (n, type, health, stamina, eitr) = items.First(i => i.Item1 == name);
+        var drop = new GameObject(n).AddComponent<ItemDrop>();
+        drop.gameObject.SetActive(false);
+        bool stacks = type == Food || type == Stuff;
+        drop.m_itemData.m_shared = new ItemDrop.ItemData.SharedData
+        {
+            m_name = "$item_" + n.ToLowerInvariant(), m_itemType = type, m_food = health, m_foodStamina = stamina, m_foodEitr = eitr,
+            m_maxStackSize = stacks ? 50 : 1, m_maxDurability = stacks ? 0 : 200, m_durabilityPerLevel = 50, m_weight = stacks ? 0.5f : 1.5f,
+            m_variants = n == "CapeLinen" ? 3 : 0, m_icon = Sprite.Create(new Texture2D(1, 1, TextureFormat.RGBA32, false), new Rect(0, 0, 1, 1), Vector2.zero),
+            m_description = n == "CapeLinen" ? "A long cape woven from the finest linen thread, light on the shoulders and warm in the cold winds " +
+                "of the mountains, with a clasp of silver that catches the light of the evening sun." : "$item_" + n.ToLowerInvariant() + "_description",
+        };
+        drop.m_itemData.m_shared.m_icon.name = n;
+        drop.m_itemData.m_dropPrefab = drop.gameObject;
+        return prefabs[name] = drop;
+    }
 
     // A new item of that prefab, as one picked up.
     public static ItemDrop.ItemData Item(string name, int stack = 1)
     {
-        var (n, type, health, stamina, eitr) = items.First(i => i.Item1 == name);
-        var drop = new GameObject(n).AddComponent<ItemDrop>();
-        drop.gameObject.SetActive(false);
-        drop.m_itemData.m_shared = new ItemDrop.ItemData.SharedData
-        {
-            m_name = "$item_" + n.ToLowerInvariant(), m_itemType = type, m_food = health, m_foodStamina = stamina, m_foodEitr = eitr,
-            m_maxStackSize = type == ItemDrop.ItemData.ItemType.Consumable || type == ItemDrop.ItemData.ItemType.Material ? 50 : 1,
-            m_maxDurability = 100, m_durabilityPerLevel = 50, m_weight = 1
-        };
-        drop.m_itemData.m_dropPrefab = drop.gameObject;
-        ItemDrop.ItemData item = drop.m_itemData.Clone();
+        ItemDrop.ItemData item = Prefab(name).m_itemData.Clone();
         item.m_stack = stack;
         return item;
     }
+
+    // What the player can craft: item, station, its level, and what it takes.
+    public static List<Recipe> Recipes => recipes ??= new List<Recipe>
+    {
+        Recipe("SwordIron", "$piece_forge", 2, ("Wood", 2), ("Iron", 20)),
+        Recipe("CapeLinen", "$piece_workbench", 3, ("LinenThread", 20), ("Silver", 1), ("LeatherScraps", 4)),
+        Recipe("ShieldWood", "$piece_workbench", 1, ("Wood", 10), ("Resin", 4), ("LeatherScraps", 2), ("Flint", 1)),
+    };
+
+    private static Recipe Recipe(string item, string station, int level, params (string, int)[] resources) => new()
+    {
+        m_item = Prefab(item), m_minStationLevel = level, m_stationName = station,
+        m_resources = resources.Select(r => new Piece.Requirement { m_resItem = Prefab(r.Item1), m_amount = r.Item2 }).ToArray(),
+    };
 }
 
 public class ItemDrop : MonoBehaviour
@@ -180,7 +223,7 @@ public class ItemDrop : MonoBehaviour
 
     public class ItemData
     {
-        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Helmet, Chest, Shoulder, Utility }
+        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Shield, Helmet, Chest, Shoulder, Utility }
 
         public SharedData m_shared;
         public int m_quality = 1;
@@ -198,6 +241,9 @@ public class ItemDrop : MonoBehaviour
             public int m_maxStackSize = 1;
             public float m_maxDurability, m_durabilityPerLevel, m_weight;
             public int m_maxQuality = 4;
+            public int m_variants;
+            public string m_description;
+            public Sprite m_icon;
         }
 
         // "Label: value" lines of the item's stats at that quality.
@@ -280,7 +326,9 @@ public class Player : Humanoid
         public ItemDrop.ItemData m_item;
         public float m_time;
     }
-    public CraftingStation GetCurrentCraftingStation() => null;
+    public CraftingStation m_currentStation;
+
+    public CraftingStation GetCurrentCraftingStation() => m_currentStation;
 }
 
 public class InventoryElement
@@ -348,7 +396,10 @@ public class InventoryGui : MonoBehaviour
     public Button m_variantButton;
     public VariantDialog m_variantDialog;
     public Container m_currentContainer;
-    private bool visible;
+    public List<Recipe> m_availableRecipes = new();
+    private Recipe m_selectedRecipe;
+    private ItemDrop.ItemData m_selectedItem;
+    private bool visible, upgradeTab;
 
     private void Awake()
     {
@@ -361,8 +412,12 @@ public class InventoryGui : MonoBehaviour
         m_playerGrid = Gui.Rect("PlayerGrid", m_player).gameObject.AddComponent<InventoryGrid>();
         m_playerGrid.SetInventory(Player.m_localPlayer.GetInventory());
         RectTransform crafting = Gui.Rect("Crafting", m_root);
+        crafting.anchoredPosition = new Vector2(-600f, 100f);
+        crafting.sizeDelta = new Vector2(400f, 560f);
         m_itemCraftType = Gui.Text("craftType", crafting, "");
         m_variantButton = Gui.Rect("VariantButton", crafting).gameObject.AddComponent<Button>();
+        m_variantButton.AddListener(OnShowVariantSelection);
+        ((RectTransform)m_variantButton.transform).anchoredPosition = new Vector2(150f, -250f);
         m_variantDialog = Gui.Rect("VariantDialog", crafting).gameObject.AddComponent<VariantDialog>();
         m_variantDialog.gameObject.SetActive(false);
         m_root.gameObject.SetActive(false);
@@ -381,6 +436,8 @@ public class InventoryGui : MonoBehaviour
     {
         visible = false;
         m_currentContainer = null;
+        m_selectedRecipe = null;
+        Player.m_localPlayer.m_currentStation = null;
         m_root.gameObject.SetActive(false);
     }
 
@@ -392,9 +449,31 @@ public class InventoryGui : MonoBehaviour
         m_playerGrid.UpdateGui(player, null);
     }
 
-    public void UpdateRecipe(Player player, float dt) { }
+    public Recipe GetSelectedRecipe() => m_selectedRecipe;
+    public ItemDrop.ItemData GetSelectedItem() => upgradeTab ? m_selectedItem : null;
 
-    public bool InUpradeTab() => false;
+    public void OnTabCraftPressed() => upgradeTab = false;
+    public void OnTabUpgradePressed() => upgradeTab = true;
+
+    // The player clicks a recipe in the list, by the item it makes; null clears the choice.
+    public void SelectRecipe(string item) => m_selectedRecipe = ObjectDB.Recipes.FirstOrDefault(r => r.m_item.name == item);
+
+    // The recipe list (on the upgrade tab, what the player carries), the craft type text with the
+    // quality an upgrade leads to, and the Style button for items with variants.
+    public void UpdateRecipe(Player player, float dt)
+    {
+        m_availableRecipes = ObjectDB.Recipes.Where(r => !upgradeTab || player.GetInventory().HaveItem(r.m_item.m_itemData.m_shared.m_name)).ToList();
+        if (!m_availableRecipes.Contains(m_selectedRecipe)) m_selectedRecipe = null;
+        m_selectedItem = m_selectedRecipe == null ? null
+            : player.GetInventory().GetAllItems().FirstOrDefault(i => i.m_shared.m_name == m_selectedRecipe.m_item.m_itemData.m_shared.m_name);
+        bool upgrading = upgradeTab && m_selectedItem != null;
+        m_itemCraftType.gameObject.SetActive(upgrading);
+        m_itemCraftType.text = upgrading ? "Upgrade to quality " + (m_selectedItem.m_quality + 1) : "";
+        m_itemCraftType.color = new Color(1f, 0.8f, 0.2f);
+        m_variantButton.gameObject.SetActive(m_selectedRecipe != null && m_selectedRecipe.m_item.m_itemData.m_shared.m_variants > 1);
+    }
+
+    public bool InUpradeTab() => upgradeTab;
 
     public void OnShowVariantSelection() => m_variantDialog.gameObject.SetActive(true);
 }
@@ -434,6 +513,12 @@ public class ZNetView : MonoBehaviour
 public class Piece : MonoBehaviour
 {
     public long m_creator;
+
+    public class Requirement
+    {
+        public ItemDrop m_resItem;
+        public int m_amount;
+    }
 
     public long GetCreator() => m_creator;
 }
@@ -576,15 +661,27 @@ public class CraftingStation : MonoBehaviour
 {
     public string m_name;
     public Sprite m_icon;
+    public int m_level = 1;
 
-    public int GetLevel(bool checkExtensions = true) => 1;
+    public int GetLevel(bool checkExtensions = true) => m_level;
+
+    // The player steps up to it: its crafting screen opens.
+    public void Interact(Player user)
+    {
+        user.m_currentStation = this;
+        InventoryGui.instance.Show(null);
+    }
 }
 
 public class Recipe
 {
-    public CraftingStation m_craftingStation;
+    public ItemDrop m_item;
+    public string m_stationName;
     public int m_minStationLevel = 1;
+    public Piece.Requirement[] m_resources;
 
-    public CraftingStation GetRequiredStation(int quality) => m_craftingStation;
+    public CraftingStation GetRequiredStation(int quality) =>
+        Object.FindObjectsOfType<CraftingStation>().FirstOrDefault(s => s.m_name == m_stationName);
+
     public int GetRequiredStationLevel(int quality) => m_minStationLevel + Math.Max(0, quality - 1);
 }
