@@ -45,6 +45,7 @@ namespace Elrivia.UI
             _hud = new HudView();
             _map = new MapView();
             _craft = new CraftView();
+            ItemTip.Build();
             ExtraRows.Apply();
         }
 
@@ -54,6 +55,7 @@ namespace Elrivia.UI
             OreScout.Tick(Player.m_localPlayer);
             _map?.Tick();
             _craft?.Tick();
+            ItemTip.Tick();
             Deeds.Model.Tick(Player.m_localPlayer);
         }
 

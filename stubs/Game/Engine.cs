@@ -467,6 +467,7 @@ namespace UnityEngine
     {
         public static bool GetKeyDown(KeyCode key) => Host.pressed.Contains(key);
         public static bool GetKey(KeyCode key) => Host.pressed.Contains(key);
+        public static Vector3 mousePosition => Host.pointer;
     }
 
     public enum TextureFormat { RGBA32 = 4 }
@@ -540,6 +541,7 @@ namespace UnityEngine
     {
         internal static readonly List<Object> pendingDestroy = new();
         internal static readonly HashSet<KeyCode> pressed = new();
+        internal static Vector3 pointer;
         private static readonly Dictionary<(Type, string), System.Reflection.MethodInfo> messages = new();
 
         // Errors a behaviour threw, as Unity's console would show them.
@@ -559,6 +561,9 @@ namespace UnityEngine
             foreach (Object o in pendingDestroy.ToList()) Object.DestroyImmediate(o);
             pendingDestroy.Clear();
         }
+
+        // The pointer moves to this point of the screen.
+        public static void Point(float x, float y) => pointer = new Vector3(x, y, 0f);
 
         public static void Frames(int count)
         {

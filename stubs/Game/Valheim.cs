@@ -55,6 +55,8 @@ public partial class Game : MonoBehaviour
         World();
         Gui.Rect("HUD", m_gui).gameObject.AddComponent<MessageHud>();
         Gui.Rect("Inventory_screen", m_gui).gameObject.AddComponent<InventoryGui>();
+        Gui.Rect("Store", m_gui).gameObject.AddComponent<StoreGui>();
+        BuildHud();
     }
 }
 
@@ -74,6 +76,15 @@ public static class Gui
         rt.anchorMax = Vector2.one;
         rt.sizeDelta = Vector2.zero;
         return rt;
+    }
+
+    // Whether the pointer is over the rect.
+    public static bool Under(RectTransform rect)
+    {
+        var corners = new Vector3[4];
+        rect.GetWorldCorners(corners);
+        Vector3 p = Input.mousePosition;
+        return rect.gameObject.activeInHierarchy && p.x >= corners[0].x && p.x <= corners[2].x && p.y >= corners[0].y && p.y <= corners[2].y;
     }
 
     public static TMP_Text Text(string name, Transform parent, string text, float size = 18f)
@@ -100,6 +111,9 @@ public partial class Game
         Piece("MapTable", 0f, typeof(ZNetView), typeof(MapTable));
         foreach (var (tag, x) in new[] { ("Home", 10f), ("Mine", 20f) }) Piece("portal_wood", x, typeof(ZNetView), typeof(TeleportWorld)).GetComponent<ZNetView>().GetZDO().Set("tag", tag);
         Piece("bed", 30f, typeof(ZNetView), typeof(Bed)).GetComponent<ZNetView>().GetZDO().Set("tag", "Bed");
+        Trader haldor = Piece("Haldor", 60f, typeof(Trader)).GetComponent<Trader>();
+        foreach (var (item, stack) in new[] { ("CapeLinen", 1), ("Coal", 0), ("Iron", 5) })
+            haldor.m_items.Add(new Trader.TradeItem { m_prefab = ObjectDB.Prefab(item), m_stack = stack });
         foreach (var (prefab, name, level, x) in new[] { ("forge", "$piece_forge", 1, 40f), ("piece_workbench", "$piece_workbench", 2, 50f) })
         {
             var station = Piece(prefab, x, typeof(CraftingStation)).GetComponent<CraftingStation>();
@@ -108,6 +122,22 @@ public partial class Game
             station.m_icon = Sprite.Create(new Texture2D(1, 1, TextureFormat.RGBA32, false), new Rect(0, 0, 1, 1), Vector2.zero);
             station.m_icon.name = prefab;
         }
+    }
+
+    // The build menu: its own canvas sorted at 5, the pieces on an overriding canvas at 20.
+    private void BuildHud()
+    {
+        RectTransform hud = Gui.Rect("BuildHud", null, typeof(Canvas));
+        hud.sizeDelta = new Vector2(1920f, 1080f);
+        hud.anchoredPosition = new Vector2(960f, 540f);
+        hud.GetComponent<Canvas>().sortingOrder = 5;
+        RectTransform pieces = Gui.Rect("Pieces", hud, typeof(Canvas));
+        pieces.GetComponent<Canvas>().overrideSorting = true;
+        pieces.GetComponent<Canvas>().sortingOrder = 20;
+        pieces.anchoredPosition = new Vector2(0f, -400f);
+        RectTransform bed = Gui.Rect("piece_bed", pieces, typeof(UITooltip));
+        bed.sizeDelta = new Vector2(64f, 64f);
+        bed.GetComponent<UITooltip>().m_text = "Bed";
     }
 
     public static GameObject Piece(string prefab, float x, params Type[] components)
@@ -327,6 +357,16 @@ public class Player : Humanoid
         public float m_time;
     }
     public CraftingStation m_currentStation;
+    private readonly List<ItemDrop.ItemData> m_equipped = new();
+
+    public bool IsItemEquiped(ItemDrop.ItemData item) => m_equipped.Contains(item);
+
+    // Eats a food, equips or unequips anything else that can be worn or wielded.
+    public void UseItem(ItemDrop.ItemData item)
+    {
+        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable) EatFood(item);
+        else if (item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Material && !m_equipped.Remove(item)) m_equipped.Add(item);
+    }
 
     public CraftingStation GetCurrentCraftingStation() => m_currentStation;
 }
@@ -372,11 +412,12 @@ public class InventoryGrid : MonoBehaviour
                     m_elements.Add(new InventoryElement { m_go = slot.gameObject, m_icon = icon, Position = new Vector2i(x, y) });
                 }
         }
+        m_hovered = null;
         foreach (InventoryElement e in m_elements)
         {
             ItemDrop.ItemData item = m_inventory.GetItemAt(e.Position.x, e.Position.y);
             e.m_icon.gameObject.SetActive(item != null);
-            e.m_icon.name = item != null ? "icon" : "icon";
+            if (item != null && Gui.Under((RectTransform)e.m_go.transform)) m_hovered = item;
         }
     }
 
@@ -445,6 +486,7 @@ public class InventoryGui : MonoBehaviour
     {
         if (!visible) return;
         Player player = Player.m_localPlayer;
+        if (ZInput.GetButtonDown("Use") && m_playerGrid.m_hovered != null) player.UseItem(m_playerGrid.m_hovered);
         UpdateRecipe(player, 0.02f);
         m_playerGrid.UpdateGui(player, null);
     }
@@ -545,18 +587,81 @@ public class Console : MonoBehaviour
     public RectTransform m_chatWindow;
 }
 
+// A UI element with a tooltip: while the pointer is over it, the game shows its text.
 public class UITooltip : MonoBehaviour
 {
-    // The tooltip object now shown.
+    // The tooltip object now shown, and the element it is for.
     private static GameObject m_tooltip;
+    public static UITooltip m_current;
+    public string m_text = "";
+
+    private void Update()
+    {
+        bool over = Gui.Under((RectTransform)transform);
+        if (over && m_current != this)
+        {
+            if (m_current != null) m_current.Exit();
+            m_current = this;
+            if (m_text.Length == 0) return;
+            RectTransform tip = Gui.Rect("Tooltip", GetComponentInParent<Canvas>().transform);
+            Gui.Rect("Bkg", tip, typeof(UnityEngine.UI.Image));
+            Gui.Text("Text", tip, m_text);
+            m_tooltip = tip.gameObject;
+        }
+        else if (!over && m_current == this) Exit();
+    }
+
+    private void Exit()
+    {
+        if (m_tooltip != null) Object.Destroy(m_tooltip);
+        m_tooltip = null;
+        m_current = null;
+    }
+
+    private void OnDestroy()
+    {
+        if (m_current == this) Exit();
+    }
 }
 
+// A trader's store: a row per item offered, each with a plain tooltip.
 public class StoreGui : MonoBehaviour
 {
+    public static StoreGui instance;
     private List<GameObject> m_itemList = new();
     private Trader m_trader;
+    private RectTransform m_listRoot;
 
-    private void FillList() { }
+    private void Awake()
+    {
+        instance = this;
+        m_listRoot = Gui.Rect("list", transform);
+        m_listRoot.sizeDelta = new Vector2(300f, 400f);
+        gameObject.SetActive(false);
+    }
+
+    public void Show(Trader trader)
+    {
+        m_trader = trader;
+        gameObject.SetActive(true);
+        FillList();
+    }
+
+    public void Hide() => gameObject.SetActive(false);
+
+    private void FillList()
+    {
+        foreach (GameObject row in m_itemList) Object.DestroyImmediate(row);
+        m_itemList.Clear();
+        foreach (Trader.TradeItem offer in m_trader.GetAvailableItems())
+        {
+            RectTransform row = Gui.Rect("ItemElement", m_listRoot, typeof(UITooltip));
+            row.anchoredPosition = new Vector2(0f, 150f - m_itemList.Count * 40f);
+            row.sizeDelta = new Vector2(280f, 36f);
+            row.GetComponent<UITooltip>().m_text = Localization.instance.Localize(offer.m_prefab.m_itemData.m_shared.m_name);
+            m_itemList.Add(row.gameObject);
+        }
+    }
 }
 
 public class Trader : MonoBehaviour
@@ -564,6 +669,8 @@ public class Trader : MonoBehaviour
     public List<TradeItem> m_items = new();
 
     public List<TradeItem> GetAvailableItems() => m_items;
+
+    public void Interact(Player user) => StoreGui.instance.Show(this);
 
     public class TradeItem
     {
