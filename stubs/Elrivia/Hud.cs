@@ -41,6 +41,7 @@ namespace Elrivia.UI
         private RectTransform _power;
         private string _laidOut;
         private int _ticks;
+        private TMP_Text _autoLine;
 
         public HudView()
         {
@@ -51,6 +52,7 @@ namespace Elrivia.UI
             bars.anchoredPosition = new Vector2(-200f, 100f);
             bars.sizeDelta = new Vector2(400f, 100f);
             _compass = new Compass(_root);
+            _autoLine = Gui.Text("auto-line", _root, "", 16f);
             _foodRow = Corner("food", new Vector2(0.5f, 0f), new Vector2(-90f, 210f), new Vector2(180f, 48f));
             for (int i = 0; i < 3; i++) _foodPool.Add(new Buff(_foodRow, i));
             _hintsL = Corner("hints-left", Vector2.zero, new Vector2(20f, 20f), new Vector2(300f, 80f));
@@ -81,6 +83,9 @@ namespace Elrivia.UI
         public void Tick()
         {
             _compass.Tick();
+            GameObject looked = Player.m_localPlayer != null ? Player.m_localPlayer.m_hovering : null;
+            Smelter smelter = looked != null ? looked.GetComponent<Smelter>() : null;
+            _autoLine.text = smelter != null ? Smelters.AutoLine(smelter) : "";
             foreach (RectTransform hints in new[] { _hintsL, _hintsR, _hintsPlace })
                 if (!hints.gameObject.activeSelf) hints.gameObject.SetActive(true);
 

@@ -56,10 +56,15 @@ namespace Elrivia.UI
             _map?.Tick();
             _craft?.Tick();
             ItemTip.Tick();
+            ChestPeek.Tick();
+            ChestPanel.Tick();
+            Smelters.Tick();
+            if (InventoryGui.IsVisible() && Input.GetKeyDown(KeyCode.T)) InventoryStyle.Tell(InvActions.ToChests());
             Deeds.Model.Tick(Player.m_localPlayer);
         }
 
-        // Elrivia's patches on the game: its styled inventory screen and its crafting window.
+        // Elrivia's patches on the game: its styled inventory screen, its crafting window, the Auto
+        // switch of smelters and its console window.
         private void Patch(bool first)
         {
             _harmony ??= new Harmony("elrivia.ui");
@@ -67,6 +72,10 @@ namespace Elrivia.UI
                 postfix: new HarmonyMethod(typeof(InventoryStyle), nameof(InventoryStyle.Apply)));
             _harmony.Patch(AccessTools.Method(typeof(InventoryGui), nameof(InventoryGui.UpdateRecipe)),
                 postfix: new HarmonyMethod(typeof(CraftView), nameof(CraftView.AfterUpdateRecipe)));
+            _harmony.Patch(AccessTools.Method(typeof(Smelter), nameof(Smelter.Interact)),
+                prefix: new HarmonyMethod(typeof(Smelters), nameof(Smelters.BeforeInteract)));
+            _harmony.Patch(AccessTools.Method(typeof(Console), nameof(Console.SetVisible)),
+                postfix: new HarmonyMethod(typeof(Windows), nameof(Windows.AfterSetVisible)));
             if (first) Logger.LogInfo("Elrivia UI is on");
         }
 
@@ -226,30 +235,6 @@ namespace Elrivia.UI
             if (Canvas != null) Object.Destroy(Canvas.gameObject);
             Canvas = null;
             painted.Clear();
-        }
-    }
-
-    // Elrivia's inventory screen: its own framed window in place of the game's background.
-    public static class InventoryStyle
-    {
-        public static RectTransform _frame;
-
-        public static void Apply()
-        {
-            InventoryGui gui = InventoryGui.instance;
-            if (_frame == null)
-            {
-                _frame = Gui.Stretch(Gui.Rect("elrivia-inventory", gui.m_player));
-                Gui.Stretch(Root.Window("elrivia-panel", _frame));
-            }
-            gui.m_player.Find("Bkg").gameObject.SetActive(false);
-        }
-
-        public static void Remove()
-        {
-            if (_frame != null) Object.Destroy(_frame.gameObject);
-            _frame = null;
-            if (InventoryGui.instance != null) InventoryGui.instance.m_player.Find("Bkg").gameObject.SetActive(true);
         }
     }
 }

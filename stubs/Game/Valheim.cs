@@ -56,6 +56,7 @@ public partial class Game : MonoBehaviour
         Gui.Rect("HUD", m_gui).gameObject.AddComponent<MessageHud>();
         Gui.Rect("Inventory_screen", m_gui).gameObject.AddComponent<InventoryGui>();
         Gui.Rect("Store", m_gui).gameObject.AddComponent<StoreGui>();
+        Gui.Rect("Console", m_gui).gameObject.AddComponent<Console>();
         BuildHud();
     }
 }
@@ -111,6 +112,18 @@ public partial class Game
         Piece("MapTable", 0f, typeof(ZNetView), typeof(MapTable));
         foreach (var (tag, x) in new[] { ("Home", 10f), ("Mine", 20f) }) Piece("portal_wood", x, typeof(ZNetView), typeof(TeleportWorld)).GetComponent<ZNetView>().GetZDO().Set("tag", tag);
         Piece("bed", 30f, typeof(ZNetView), typeof(Bed)).GetComponent<ZNetView>().GetZDO().Set("tag", "Bed");
+        foreach (var (prefab, x, creator, locked, items) in new[] {
+                     ("piece_chest_wood", 41f, Player.m_localPlayer.GetPlayerID(), false, new[] { ("Wood", 10), ("Resin", 3) }),
+                     ("TreasureChest_meadows", 80f, 0L, false, new[] { ("Flint", 2) }),
+                     ("TreasureChest_locked", 90f, 0L, true, new[] { ("Silver", 1) }),
+                     ("piece_chest_ore", 72f, Player.m_localPlayer.GetPlayerID(), false, new[] { ("CopperOre", 5), ("Coal", 8) }) })
+        {
+            GameObject chest = Piece(prefab, x, typeof(ZNetView), typeof(Piece), typeof(Container));
+            chest.GetComponent<Piece>().m_creator = creator;
+            chest.GetComponent<Container>().m_locked = locked;
+            foreach (var (item, stack) in items) chest.GetComponent<Container>().GetInventory().AddItem(ObjectDB.Item(item, stack));
+        }
+        Piece("smelter", 70f, typeof(Smelter));
         Trader haldor = Piece("Haldor", 60f, typeof(Trader)).GetComponent<Trader>();
         foreach (var (item, stack) in new[] { ("CapeLinen", 1), ("Coal", 0), ("Iron", 5) })
             haldor.m_items.Add(new Trader.TradeItem { m_prefab = ObjectDB.Prefab(item), m_stack = stack });
@@ -357,6 +370,8 @@ public class Player : Humanoid
         public float m_time;
     }
     public CraftingStation m_currentStation;
+    // What the player looks at.
+    public GameObject m_hovering;
     private readonly List<ItemDrop.ItemData> m_equipped = new();
 
     public bool IsItemEquiped(ItemDrop.ItemData item) => m_equipped.Contains(item);
@@ -569,10 +584,20 @@ public class Container : MonoBehaviour
 {
     private ZNetView m_nview;
     public Inventory m_inventory = new(5, 2);
+    // Behind a ward the player is not on.
+    public bool m_locked;
 
     private void Awake() => m_nview = GetComponent<ZNetView>();
 
     public Inventory GetInventory() => m_inventory;
+    public bool CheckAccess(long playerID) => !m_locked;
+
+    // The player asks to open it; the owner, this process, answers.
+    public bool Interact(Humanoid user)
+    {
+        RPC_OpenResponse(((Player)user).GetPlayerID(), CheckAccess(((Player)user).GetPlayerID()));
+        return true;
+    }
 
     // The owner's answer to the player asking to open the chest.
     private void RPC_OpenResponse(long uid, bool granted)
@@ -581,10 +606,44 @@ public class Container : MonoBehaviour
     }
 }
 
+// A smelter: takes ore and coal, and makes metal of them over time.
+public class Smelter : MonoBehaviour
+{
+    public string m_oreItem = "$item_copperore", m_fuelItem = "$item_coal";
+    public int m_ore, m_fuel, m_maxOre = 10, m_maxFuel = 20;
+
+    // Use puts in one of what the player carries; alt-use does nothing in the game itself.
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (alt) return false;
+        Inventory inventory = user.GetInventory();
+        ItemDrop.ItemData ore = inventory.GetAllItems().FirstOrDefault(i => i.m_shared.m_name == m_oreItem);
+        if (ore == null || m_ore >= m_maxOre) return false;
+        m_ore++;
+        if (--ore.m_stack <= 0) inventory.RemoveItem(ore);
+        return true;
+    }
+}
+
+// The console: F5 shows and hides its window.
 public class Console : MonoBehaviour
 {
     public static Console instance;
     public RectTransform m_chatWindow;
+
+    private void Awake()
+    {
+        instance = this;
+        m_chatWindow = Gui.Rect("Chat_box", transform);
+        m_chatWindow.gameObject.SetActive(false);
+    }
+
+    private void Update()
+    {
+        if (Input.GetKeyDown(KeyCode.F5)) SetVisible(!m_chatWindow.gameObject.activeSelf);
+    }
+
+    public void SetVisible(bool visible) => m_chatWindow.gameObject.SetActive(visible);
 }
 
 // A UI element with a tooltip: while the pointer is over it, the game shows its text.
