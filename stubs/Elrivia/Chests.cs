@@ -24,7 +24,10 @@ namespace Elrivia.UI
             {
                 _acts.Clear();
                 _frame = Gui.Stretch(Gui.Rect("elrivia-inventory", gui.m_player));
-                Gui.Stretch(Root.Window("elrivia-panel", _frame));
+                RectTransform panel = Root.Window("elrivia-panel", _frame);
+                panel.anchorMin = new Vector2(0f, 1f);
+                panel.anchorMax = panel.pivot = Vector2.one;
+                Fit();
                 Action(ButtonGap, -30f, "Sort", () => { });
                 Action(ButtonGap, -30f, "To chests", () => Tell(InvActions.ToChests()));
                 Action(ButtonGap, -30f, "Stack", () => { });
@@ -34,6 +37,14 @@ namespace Elrivia.UI
                 LayNarrow();
             }
             gui.m_player.Find("Bkg").gameObject.SetActive(false);
+            new Equipment(_frame);
+        }
+
+        // The window's border around every row of the player's grid.
+        internal static void Fit()
+        {
+            if (_frame != null && Player.m_localPlayer != null)
+                ((RectTransform)_frame.Find("elrivia-panel")).sizeDelta = new Vector2(0f, 40f + 70f * Player.m_localPlayer.GetInventory().GetHeight());
         }
 
         // The action buttons side by side from the left.

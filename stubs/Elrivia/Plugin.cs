@@ -59,6 +59,7 @@ namespace Elrivia.UI
             ChestPeek.Tick();
             ChestPanel.Tick();
             Smelters.Tick();
+            if (InventoryGui.IsVisible()) Equipment.Current?.Tick(Player.m_localPlayer);
             if (InventoryGui.IsVisible() && Input.GetKeyDown(KeyCode.T)) InventoryStyle.Tell(InvActions.ToChests());
             Deeds.Model.Tick(Player.m_localPlayer);
         }
@@ -88,6 +89,7 @@ namespace Elrivia.UI
             _hud = null;
             _map = null;
             _craft = CraftView.Current = null;
+            Equipment.Current = null;
             Deeds.Model.Earned -= OnEarned;
         }
 
@@ -120,6 +122,7 @@ namespace Elrivia.UI
         public static void Apply()
         {
             if (Player.m_localPlayer != null) Player.m_localPlayer.GetInventory().m_height = GameRows + Cfg.ExtraRows.Value;
+            InventoryStyle.Fit();
         }
 
         public static void OnExtraChanged() => Apply();
