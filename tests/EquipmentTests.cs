@@ -57,7 +57,7 @@ public class EquipmentTests
         Assert.Null(Play.Shown("VelviTra_GearRow"));
         Assert.Equal(new[] { "doll" }, slots.Select(s => s.parent.name).Distinct());
         Assert.Equal(new Vector2(80f, -80f), ((RectTransform)slots[3]).anchoredPosition);
-        Assert.Empty(slots.Where(s => s.Find("VelviTra_GearLabel") != null));
+        Assert.DoesNotContain(slots, s => s.Find("VelviTra_GearLabel") != null);
         Assert.Equal(240f, Play.Shown("tab-stats").anchoredPosition.x);
         Assert.NotNull(Play.Shown("tab-char"));
 
