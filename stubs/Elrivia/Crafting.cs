@@ -106,10 +106,8 @@ namespace Elrivia.UI
             _root.anchorMin = _root.anchorMax = _root.pivot = new Vector2(0f, 1f);
             _root.anchoredPosition = new Vector2(230f, -10f);
             _root.sizeDelta = new Vector2(400f, 560f);
-            Paint();
+            Root.Paint(_root, d => d.raised);
         }
-
-        private void Paint() => Root.Paint(_root, d => d.raised);
 
         internal void Show(bool show)
         {

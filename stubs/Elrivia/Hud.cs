@@ -9,7 +9,6 @@ namespace Elrivia.UI
     public class Compass
     {
         private RectTransform _root;
-        private TMP_Text _heading;
 
         public Compass(Transform parent)
         {
@@ -17,13 +16,12 @@ namespace Elrivia.UI
             _root.anchorMin = _root.anchorMax = new Vector2(0.5f, 1f);
             _root.anchoredPosition = new Vector2(0f, -30f);
             _root.sizeDelta = new Vector2(600f, 40f);
-            _heading = Gui.Text("heading", _root, "N");
+            Gui.Text("heading", _root, "N");
         }
 
         public void Tick()
         {
             if (!_root.gameObject.activeSelf) _root.gameObject.SetActive(true);
-            _heading.text = "N";
         }
     }
 

@@ -22,7 +22,6 @@ namespace Elrivia.UI
         private Harmony _harmony;
         private HudView _hud;
         private MapView _map;
-        private CraftView _craft;
         internal ConfigEntry<bool> CraftFromChests;
 
         private void Awake()
@@ -44,7 +43,7 @@ namespace Elrivia.UI
             if (_hud != null) return;
             _hud = new HudView();
             _map = new MapView();
-            _craft = new CraftView();
+            new CraftView();
             ItemTip.Build();
             ExtraRows.Apply();
         }
@@ -54,7 +53,7 @@ namespace Elrivia.UI
             _hud?.Tick();
             OreScout.Tick(Player.m_localPlayer);
             _map?.Tick();
-            _craft?.Tick();
+            CraftView.Current?.Tick();
             ItemTip.Tick();
             ChestPeek.Tick();
             ChestPanel.Tick();
@@ -88,7 +87,7 @@ namespace Elrivia.UI
             Root.Destroy();
             _hud = null;
             _map = null;
-            _craft = CraftView.Current = null;
+            CraftView.Current = null;
             Equipment.Current = null;
             Deeds.Model.Earned -= OnEarned;
         }
@@ -135,7 +134,6 @@ namespace Elrivia.UI
         public string raised2 = "#323A4CE6";
         public string glassLine = "#FFFFFF33";
         public string line2 = "#FFFFFF1A";
-        public string accent = "#E8B04BFF";
     }
 
     // The colours of Elrivia's windows, kept as "name = #RRGGBBAA" lines in its theme file.

@@ -364,7 +364,6 @@ namespace UnityEngine
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
         public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
-        public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
         public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
         public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
         public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0f);
@@ -486,16 +485,14 @@ namespace UnityEngine
         }
 
         public void SetPixel(int x, int y, Color c) => pixels[y * width + x] = c;
-        public Color GetPixel(int x, int y) => pixels[y * width + x];
         public void Apply() { }
     }
 
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture };
     }
 
     public class Material : Object { }
@@ -544,9 +541,6 @@ namespace UnityEngine
         internal static Vector3 pointer;
         private static readonly Dictionary<(Type, string), System.Reflection.MethodInfo> messages = new();
 
-        // Errors a behaviour threw, as Unity's console would show them.
-        public static readonly List<string> Errors = new();
-
         // One frame: Start where due, Update, then LateUpdate on every enabled behaviour of an
         // active object, then the Destroys asked for during the frame. keys are pressed (and held)
         // during this frame.
@@ -588,8 +582,8 @@ namespace UnityEngine
             try { method?.Invoke(b, null); }
             catch (System.Reflection.TargetInvocationException e)
             {
-                Errors.Add(b.GetType().Name + "." + message + ": " + e.InnerException);
-                System.Console.Error.WriteLine(Errors[^1]);
+                // As Unity's console shows what a behaviour threw, and goes on.
+                System.Console.Error.WriteLine(b.GetType().Name + "." + message + ": " + e.InnerException);
             }
         }
     }

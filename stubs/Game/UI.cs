@@ -44,7 +44,7 @@ namespace UnityEngine.UI
 namespace TMPro
 {
     public enum TextWrappingModes { NoWrap = 0, Normal = 1 }
-    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Truncate = 3 }
+    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1 }
     public enum TextAlignmentOptions { TopLeft = 257, Top = 258, Left = 4097, MidlineLeft = 4097 | 8192, Center = 514 }
 
     public class TMP_FontAsset : UnityEngine.Object { }

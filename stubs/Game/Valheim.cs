@@ -34,33 +34,6 @@ public static class Utils
     public static string GetPrefabName(GameObject go) => go.name.Replace("(Clone)", "").Trim();
 }
 
-// The game's start: builds the screens, the player and the world's objects.
-public partial class Game : MonoBehaviour
-{
-    public static Game instance;
-    public static int m_worldLevel;
-
-    // The screen every window sits in, 1920 by 1080 with its origin at the bottom left.
-    public RectTransform m_gui;
-
-    private void Awake()
-    {
-        instance = this;
-        Localization.instance = new Localization();
-        m_gui = Gui.Rect("GUI", null, typeof(Canvas));
-        m_gui.sizeDelta = new Vector2(1920f, 1080f);
-        m_gui.anchoredPosition = new Vector2(960f, 540f);
-        new GameObject("Player").AddComponent<Player>();
-        new GameObject("_Minimap").AddComponent<Minimap>();
-        World();
-        Gui.Rect("HUD", m_gui).gameObject.AddComponent<MessageHud>();
-        Gui.Rect("Inventory_screen", m_gui).gameObject.AddComponent<InventoryGui>();
-        Gui.Rect("Store", m_gui).gameObject.AddComponent<StoreGui>();
-        Gui.Rect("Console", m_gui).gameObject.AddComponent<Console>();
-        BuildHud();
-    }
-}
-
 // Small helpers the game's screens and world are built with.
 public static class Gui
 {
@@ -97,8 +70,28 @@ public static class Gui
     }
 }
 
-public partial class Game
+// The game's start: builds the screens, the player and the world's objects.
+public class Game : MonoBehaviour
 {
+    public static int m_worldLevel;
+
+    private void Awake()
+    {
+        Localization.instance = new Localization();
+        // The screen every window sits in, 1920 by 1080 with its origin at the bottom left.
+        RectTransform gui = Gui.Rect("GUI", null, typeof(Canvas));
+        gui.sizeDelta = new Vector2(1920f, 1080f);
+        gui.anchoredPosition = new Vector2(960f, 540f);
+        new GameObject("Player").AddComponent<Player>();
+        new GameObject("_Minimap").AddComponent<Minimap>();
+        World();
+        Gui.Rect("HUD", gui).gameObject.AddComponent<MessageHud>();
+        Gui.Rect("Inventory_screen", gui).gameObject.AddComponent<InventoryGui>();
+        Gui.Rect("Store", gui).gameObject.AddComponent<StoreGui>();
+        Gui.Rect("Console", gui).gameObject.AddComponent<Console>();
+        BuildHud();
+    }
+
     // The world's places and pieces, along the x axis from the player at 0.
     private void World()
     {
@@ -178,14 +171,14 @@ public class Localization
 
 public static class ZInput
 {
-    private static readonly Dictionary<string, KeyCode> buttons = new() { ["Use"] = KeyCode.E, ["Inventory"] = KeyCode.Tab };
+    private static readonly Dictionary<string, KeyCode> buttons = new() { ["Use"] = KeyCode.E };
 
     public static bool GetButtonDown(string name) => buttons.TryGetValue(name, out KeyCode key) && Input.GetKeyDown(key);
 }
 
 public class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { TopLeft = 1 }
 
     public static MessageHud instance;
     // The messages at the top left, newest last.
@@ -283,7 +276,6 @@ public class ItemDrop : MonoBehaviour
             public float m_food, m_foodStamina, m_foodEitr;
             public int m_maxStackSize = 1;
             public float m_maxDurability, m_durabilityPerLevel, m_weight;
-            public int m_maxQuality = 4;
             public int m_variants;
             public string m_description;
             public Sprite m_icon;
@@ -346,8 +338,11 @@ public class Player : Humanoid
     public static Player m_localPlayer;
     private static long nextID = 1001;
     private long m_playerID = nextID++;
-
     private readonly List<Food> m_foods = new();
+    private readonly List<ItemDrop.ItemData> m_equipped = new();
+    public CraftingStation m_currentStation;
+    // What the player looks at.
+    public GameObject m_hovering;
 
     private void Awake() => m_localPlayer = this;
 
@@ -364,16 +359,6 @@ public class Player : Humanoid
         return true;
     }
 
-    public class Food
-    {
-        public ItemDrop.ItemData m_item;
-        public float m_time;
-    }
-    public CraftingStation m_currentStation;
-    // What the player looks at.
-    public GameObject m_hovering;
-    private readonly List<ItemDrop.ItemData> m_equipped = new();
-
     public bool IsItemEquiped(ItemDrop.ItemData item) => m_equipped.Contains(item);
 
     // Eats a food, equips or unequips anything else that can be worn or wielded.
@@ -384,6 +369,12 @@ public class Player : Humanoid
     }
 
     public CraftingStation GetCurrentCraftingStation() => m_currentStation;
+
+    public class Food
+    {
+        public ItemDrop.ItemData m_item;
+        public float m_time;
+    }
 }
 
 public class InventoryElement
@@ -398,13 +389,14 @@ public class InventoryGrid : MonoBehaviour
     private const float SlotSize = 70f;
 
     public RectTransform m_gridRoot;
+    // The item in the slot the pointer is over, if any.
+    public ItemDrop.ItemData m_hovered;
     private List<InventoryElement> m_elements = new();
     private Inventory m_inventory;
 
     private void Awake() => m_gridRoot = Gui.Rect("Root", transform);
 
     public void SetInventory(Inventory inventory) => m_inventory = inventory;
-    public Inventory GetInventory() => m_inventory;
 
     // A slot per cell of the inventory, its icon showing the item there.
     public void UpdateGui(Player player, ItemDrop.ItemData dragItem)
@@ -435,9 +427,6 @@ public class InventoryGrid : MonoBehaviour
             if (item != null && Gui.Under((RectTransform)e.m_go.transform)) m_hovered = item;
         }
     }
-
-    // The item in the slot the pointer is over, if any.
-    public ItemDrop.ItemData m_hovered;
 }
 
 public class InventoryGui : MonoBehaviour
@@ -447,7 +436,6 @@ public class InventoryGui : MonoBehaviour
     public RectTransform m_root;
     public RectTransform m_player;
     public InventoryGrid m_playerGrid;
-    public InventoryGrid m_containerGrid;
     public TMP_Text m_itemCraftType;
     public Button m_variantButton;
     public VariantDialog m_variantDialog;
@@ -545,7 +533,6 @@ public class ZDO
     public void Set(int hash, bool value) => values[hash] = value;
     public string GetString(string name, string defaultValue = "") => values.TryGetValue(name.GetStableHashCode(), out object v) ? (string)v : defaultValue;
     public void Set(string name, string value) => values[name.GetStableHashCode()] = value;
-    public void Set(string name, bool value) => values[name.GetStableHashCode()] = value;
 }
 
 public class ZNetView : MonoBehaviour
