@@ -622,8 +622,11 @@ namespace VelviTra
 
         private static void Restore()
         {
-            foreach (Placement placement in placements)
+            // Last to first, the exact reverse of Arrange: each slot recorded its index while the
+            // slots before it were already out of its parent.
+            for (int p = placements.Count - 1; p >= 0; p--)
             {
+                Placement placement = placements[p];
                 if (placement.Slot == null || placement.Parent == null) continue;
                 for (int i = placement.Slot.childCount - 1; i >= 0; i--)
                 {

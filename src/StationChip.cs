@@ -150,6 +150,8 @@ namespace VelviTra
       // false keeps the copied chip's local layout values; the copy becomes the list's last child
       var made = UnityEngine.Object.Instantiate(source, list, false);
       made.name = StationChipName;
+      // the copied texts already have the scaled size, so Resize must not scale them again
+      CraftingText.KeepScaled(source, made);
       made.gameObject.SetActive(true);
 
       // a copied CanvasGroup can still be faded out, so the copy would show as a gap

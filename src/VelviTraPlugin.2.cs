@@ -403,6 +403,16 @@ internal static class CraftingText
         }
     }
 
+    // A copy of scaled texts, such as the station chip, counts as scaled wherever its original does
+    internal static void KeepScaled(Component original, Component copy)
+    {
+        TMP_Text[] from = original.GetComponentsInChildren<TMP_Text>(true), to = copy.GetComponentsInChildren<TMP_Text>(true);
+        for (int i = 0; i < from.Length && i < to.Length; i++)
+        {
+            if (resized.TryGetValue(from[i], out _)) { resized.AddOrUpdate(to[i], null); }
+        }
+    }
+
     // Text that would be cut off with an ellipsis is fitted instead
     static void FitCutText(Component root)
     {

@@ -136,6 +136,9 @@ public class CraftingTests
         AtStation("$piece_forge");
         Select("SwordIron");
         Assert.Equal("Forge: level 2 / have 1", Says());
+        float[] Sizes(Transform chip) => new[] { "N", "H" }.Select(n => chip.Find(n).GetComponent<TMP_Text>().fontSize).ToArray();
+        Host.Frames(3);
+        Assert.Equal(Sizes(Card.Find("Reqs").Find("Req")), Sizes(Chip()));
         Assert.Equal("forge", Chip().Find("I").GetComponent<Image>().sprite.name);
         Assert.Equal(96f, ((RectTransform)Card.Find("Reqs")).sizeDelta.y);
         Assert.Equal(new Vector2(14f, 202f), Text("Requires").rectTransform.anchoredPosition);
@@ -155,6 +158,8 @@ public class CraftingTests
         Select("CapeLinen");
         Assert.Equal("Workbench: level 3 / have 2", Says());
         Assert.Equal(new Vector2(183f, -51f), ((RectTransform)Chip()).anchoredPosition);
+        Host.Frames(2);
+        Assert.Equal(Sizes(Card.Find("Reqs").Find("Req")), Sizes(Chip()));
         Select("ShieldWood");
         Host.Frame();
         Assert.Null(Chip());

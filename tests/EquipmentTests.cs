@@ -56,6 +56,7 @@ public class EquipmentTests
         Host.Frame();
         Assert.Null(Play.Shown("VelviTra_GearRow"));
         Assert.Equal(new[] { "doll" }, slots.Select(s => s.parent.name).Distinct());
+        Assert.Equal(new[] { 0, 1, 2, 3 }, slots.Select(s => s.GetSiblingIndex()));
         Assert.Equal(new Vector2(80f, -80f), ((RectTransform)slots[3]).anchoredPosition);
         Assert.DoesNotContain(slots, s => s.Find("VelviTra_GearLabel") != null);
         Assert.Equal(240f, Play.Shown("tab-stats").anchoredPosition.x);

@@ -6,9 +6,10 @@ using Xunit;
 
 public class FoodDotsTests
 {
-    private static Image Dot(int x, int y)
+    private static Image Dot(int x, int y) => Dot(InventoryGui.instance.m_playerGrid.m_gridRoot.GetChild(y * 8 + x));
+
+    private static Image Dot(Transform slot)
     {
-        Transform slot = InventoryGui.instance.m_playerGrid.m_gridRoot.GetChild(y * 8 + x);
         Transform dot = slot.Find("icon").Find("VelviTra_FoodDot");
         return dot != null && dot.gameObject.activeSelf ? dot.GetComponent<Image>() : null;
     }
@@ -52,6 +53,14 @@ public class FoodDotsTests
         Host.Frame();
         Assert.Null(Dot(1, 0));
         Assert.NotNull(Dot(0, 0));
+
+        Container chest = Object.FindObjectsOfType<Container>().Single(c => c.name == "piece_chest_wood(Clone)");
+        chest.GetInventory().AddItem(ObjectDB.Item("Honey"));
+        chest.Interact(Play.Me);
+        Host.Frame();
+        Transform slots = InventoryGui.instance.m_containerGrid.m_gridRoot;
+        Assert.Equal(new Color(0.3f, 0.85f, 0.3f), Dot(slots.GetChild(2)).color);
+        Assert.Null(Dot(slots.GetChild(0)));
 
         Play.Set("Food Dots", "Enabled", false);
         Host.Frame();

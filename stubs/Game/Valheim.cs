@@ -436,6 +436,7 @@ public class InventoryGui : MonoBehaviour
     public RectTransform m_root;
     public RectTransform m_player;
     public InventoryGrid m_playerGrid;
+    public InventoryGrid m_containerGrid;
     public TMP_Text m_itemCraftType;
     public Button m_variantButton;
     public VariantDialog m_variantDialog;
@@ -455,6 +456,10 @@ public class InventoryGui : MonoBehaviour
         Gui.Stretch(Gui.Rect("Bkg", m_player, typeof(Image)));
         m_playerGrid = Gui.Rect("PlayerGrid", m_player).gameObject.AddComponent<InventoryGrid>();
         m_playerGrid.SetInventory(Player.m_localPlayer.GetInventory());
+        RectTransform container = Gui.Rect("Container", m_root);
+        container.sizeDelta = new Vector2(580f, 180f);
+        container.anchoredPosition = new Vector2(-300f, -200f);
+        m_containerGrid = Gui.Rect("ContainerGrid", container).gameObject.AddComponent<InventoryGrid>();
         RectTransform crafting = Gui.Rect("Crafting", m_root);
         crafting.anchoredPosition = new Vector2(-600f, 100f);
         crafting.sizeDelta = new Vector2(400f, 560f);
@@ -473,6 +478,8 @@ public class InventoryGui : MonoBehaviour
     {
         visible = true;
         m_currentContainer = container;
+        m_containerGrid.SetInventory(container?.GetInventory());
+        m_containerGrid.gameObject.SetActive(container != null);
         m_root.gameObject.SetActive(true);
     }
 
@@ -492,6 +499,7 @@ public class InventoryGui : MonoBehaviour
         if (ZInput.GetButtonDown("Use") && m_playerGrid.m_hovered != null) player.UseItem(m_playerGrid.m_hovered);
         UpdateRecipe(player, 0.02f);
         m_playerGrid.UpdateGui(player, null);
+        if (m_currentContainer != null) m_containerGrid.UpdateGui(player, null);
     }
 
     public Recipe GetSelectedRecipe() => m_selectedRecipe;
