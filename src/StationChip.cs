@@ -85,7 +85,12 @@ namespace VelviTra
       var recipe = selectedRecipe.Invoke(card, null) as Recipe;
       InventoryGui gui = InventoryGui.instance;
       if (recipe == null || gui == null)
+      {
+        // with no recipe selected the chip of the last one must go too
+        if (existing != null)
+          UnityEngine.Object.Destroy(existing.gameObject);
         return;
+      }
 
       int quality = CraftQuality;
       // in the upgrade tab the check is for the next quality, so a quality 2 item is checked
