@@ -105,7 +105,7 @@ internal static class ElriviaToggle
         start = AccessTools.Method(type, "Start");
         patch = AccessTools.Method(type, "Patch", new[] { typeof(bool) });
         onEarned = AccessTools.Method(type, "OnEarned");
-        MethodInfo ondestroy = AccessTools.Method(type, "OnDestroy");
+        MethodInfo onDestroy = AccessTools.Method(type, "OnDestroy");
         themeField = AccessTools.Field(type, "_theme");
         instanceField = AccessTools.Field(type, "Instance");
         themeConstructor = AccessTools.Constructor(theme, new[] { typeof(string) }, false);
@@ -132,7 +132,7 @@ internal static class ElriviaToggle
         // Every member except the knots binding is required, so one missing member leaves the
         // switch inactive.
         if (teardown == null || start == null || patch == null || onEarned == null
-            || ondestroy == null || themeField == null || instanceField == null
+            || onDestroy == null || themeField == null || instanceField == null
             || themeConstructor == null || loadFonts == null || createRoot == null
             || themeHandlers == null || applyExtraRows == null || themeChanged == null || earned == null)
             return false;
@@ -140,7 +140,7 @@ internal static class ElriviaToggle
         // Start is skipped while off. OnDestroy is skipped while off and also
         // while the game is quitting, which a flag set on quitting tracks.
         harmony.Patch(start, prefix: new HarmonyMethod(typeof(ElriviaToggle), nameof(SkipWhileOff)));
-        harmony.Patch(ondestroy, prefix: new HarmonyMethod(typeof(ElriviaToggle), nameof(SkipWhileOffOrQuitting)));
+        harmony.Patch(onDestroy, prefix: new HarmonyMethod(typeof(ElriviaToggle), nameof(SkipWhileOffOrQuitting)));
         Application.quitting += () => quitting = true;
         return true;
     }

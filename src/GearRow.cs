@@ -341,13 +341,13 @@ namespace VelviTra
 
         private static void Arrange(object equipment)
         {
-            InventoryGui api = InventoryGui.instance;
+            InventoryGui gui = InventoryGui.instance;
             // If the inventory screen or its player panel is missing, nothing is built. Because
             // row stays null, AfterTick tries again on the next tick.
-            if (api == null || api.m_player == null) return;
+            if (gui == null || gui.m_player == null) return;
 
             row = new GameObject(RowName, typeof(RectTransform)).transform as RectTransform;
-            row.SetParent(api.m_player, false);
+            row.SetParent(gui.m_player, false);
             // Anchored at the panel's bottom-left corner with a top-left pivot and zero size. The
             // row's anchoredPosition therefore counts from the panel's bottom-left, and the slots
             // hang down from the row's top.

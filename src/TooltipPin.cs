@@ -111,23 +111,23 @@ namespace VelviTra
       if (hint < 1 || hint + 1 >= code.Count || !LoadsLocalAddress(code[hint - 1]))
         throw new InvalidOperationException("Elrivia's key hints have changed");
 
-      var separator = code[hint - 1];
-      var viewRecipe = code[hint + 1];
+      var localAddress = code[hint - 1];
+      var afterHint = code[hint + 1];
       var noComparison = generator.DefineLabel();
-      var hintOperands = new List<CodeInstruction>
+      var compareHint = new List<CodeInstruction>
       {
         new(OpCodes.Call, AccessTools.Method(typeof(TooltipPin), nameof(ShowCompareHint))),
         new(OpCodes.Brfalse, noComparison),
         new(OpCodes.Ldstr, CompareLabel),
         new(OpCodes.Call, AccessTools.Method(typeof(TooltipPin), nameof(CompareKeys))),
-        new(separator.opcode, separator.operand),
+        new(localAddress.opcode, localAddress.operand),
         new(OpCodes.Call, code[hint].operand)
       };
       // labels that pointed at the instruction after the original call now point at the inserted
       // block, so jumps that reached the next step pass through the compare hint first
-      hintOperands[0].MoveLabelsFrom(viewRecipe);
-      viewRecipe.labels.Add(noComparison);
-      code.InsertRange(hint + 1, hintOperands);
+      compareHint[0].MoveLabelsFrom(afterHint);
+      afterHint.labels.Add(noComparison);
+      code.InsertRange(hint + 1, compareHint);
 
       return code;
     }

@@ -212,8 +212,8 @@ internal static class CraftingText
         RectTransform view = cardView?.GetValue(card) as RectTransform;
         if (requires == null || view == null || vanilla == null) { return; }
 
-        Transform cardRoot = requires.rectTransform.parent;
-        TMP_Text line = cardRoot.Find(UpgradeLineName)?.GetComponent<TMP_Text>();
+        Transform root = requires.rectTransform.parent;
+        TMP_Text line = root.Find(UpgradeLineName)?.GetComponent<TMP_Text>();
 
         // The line shows only on the upgrade tab, and only while the vanilla craft type text is
         // active and non-empty.
@@ -224,7 +224,7 @@ internal static class CraftingText
 
         if (line == null && !upgrading) { return; }   // built lazily, the first time an upgrade tab is open
 
-        if (line == null) { line = MakeUpgradeLine(card, cardRoot, requires); }
+        if (line == null) { line = MakeUpgradeLine(card, root, requires); }
 
         // Each property is written only when it differs, so repeated recipe updates leave
         // unchanged text alone.
