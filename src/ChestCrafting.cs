@@ -45,7 +45,6 @@ namespace VelviTra
                 prefix: new HarmonyMethod(typeof(ChestCrafting), nameof(BeforeOn)));
 
             MethodInfo tick = panel != null ? AccessTools.Method(panel, "Tick") : null;
-            MethodInfo fill;
             if (tick != null)
             {
                 foreach (string name in PanelSwitchParts)
@@ -59,7 +58,7 @@ namespace VelviTra
             }
 
             peekRoot = peek != null ? AccessTools.Field(peek, "_root") : null;
-            fill = peek != null ? AccessTools.Method(peek, "Fill") : null;
+            MethodInfo fill = peek != null ? AccessTools.Method(peek, "Fill") : null;
             if (peekRoot != null && fill != null)
             {
                 harmony.Patch(fill, postfix: new HarmonyMethod(typeof(ChestCrafting), nameof(AfterPeek)));

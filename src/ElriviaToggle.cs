@@ -182,7 +182,7 @@ internal static class ElriviaToggle
             VelviTraPlugin.Log.LogWarning($"Turning Elrivia UI off didn't fully finish: {e.GetBaseException().Message}");
         }
 
-        ((Behaviour)elrivia).enabled = false;
+        elrivia.enabled = false;
         off = true;
         Tell(OffMessage);
     }
@@ -224,7 +224,7 @@ internal static class ElriviaToggle
 
             // Runs Elrivia's Start and enables the plugin again.
             start.Invoke(elrivia, null);
-            ((Behaviour)elrivia).enabled = true;
+            elrivia.enabled = true;
 
             // Brings the theme opacity up to date, including changes made while off.
             ThemeOpacity.Reapply(notify: true);

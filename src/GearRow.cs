@@ -360,8 +360,7 @@ namespace VelviTra
             TMP_Text source = nameText?.GetValue(equipment) as TMP_Text;
             placements.Clear();
 
-            Array all = (Array)slots.GetValue(equipment);
-            foreach (object slot in all)
+            foreach (object slot in (Array)slots.GetValue(equipment))
             {
                 RectTransform rect = slotRect.Invoke(slot, null) as RectTransform;
                 // A slot with no rectangle is left where it is and gets no placement, so neither

@@ -151,7 +151,7 @@ namespace VelviTra
             {
                 var tuple = row as System.Runtime.CompilerServices.ITuple;
                 var candidate = tuple?[0] as RectTransform;
-                if (candidate != null && candidate != null)
+                if (candidate != null)
                 {
                     result.Add(candidate);
                 }
@@ -373,7 +373,7 @@ namespace VelviTra
         /// </summary>
         private static int Key(Player player)
         {
-            return StringExtensionMethods.GetStableHashCode("VelviTra_Opened_" + player.GetPlayerID());
+            return ("VelviTra_Opened_" + player.GetPlayerID()).GetStableHashCode();
         }
 
         /// <summary>

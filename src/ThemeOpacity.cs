@@ -40,7 +40,7 @@ internal static class ThemeOpacity
     {
         themeType = AccessTools.TypeByName("Elrivia.UI.Theme");
         Type? dataType = AccessTools.TypeByName("Elrivia.UI.ThemeData");
-        System.Type? plugin = AccessTools.TypeByName("Elrivia.UI.Plugin");
+        Type? plugin = AccessTools.TypeByName("Elrivia.UI.Plugin");
         if (themeType == null || dataType == null || plugin == null)
         {
             return false;

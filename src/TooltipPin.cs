@@ -148,7 +148,7 @@ namespace VelviTra
       // modifiers come first, then the main key, each named by KeyName; LeftControl with Mouse1
       // reads as Ctrl and RMB
       BepInEx.Configuration.KeyboardShortcut pin = VelviTraPlugin.PinKey.Value;
-      return System.Linq.Enumerable.Append(pin.Modifiers, pin.MainKey)
+      return pin.Modifiers.Append(pin.MainKey)
         .Select(KeyName)
         .ToArray();
     }
@@ -178,7 +178,7 @@ namespace VelviTra
           return "MMB";
         default:
           return key >= KeyCode.Alpha0 && key <= KeyCode.Alpha9
-            ? ((int)(key - KeyCode.Alpha0)).ToString()
+            ? (key - KeyCode.Alpha0).ToString()
             : key.ToString();
       }
     }
@@ -283,7 +283,7 @@ namespace VelviTra
       pinned.transform.SetSiblingIndex(root.GetSiblingIndex());
       // when the card cannot be traced into the clone, the whole clone stands in as the card, and
       // AfterTick then measures and aligns the clone's root
-      pinnedCard = FindCopy(root, cardField.GetValue(null) as RectTransform, pinned.transform) as RectTransform
+      pinnedCard = FindCopy(root, cardField.GetValue(null) as RectTransform, pinned.transform)
         ?? pinned.transform as RectTransform;
       pinnedItem = item;
     }

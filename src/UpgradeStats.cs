@@ -41,7 +41,7 @@ namespace VelviTra
         return false;
 
       ParameterInfo[] parameters = build.GetParameters();
-      if (System.Array.FindIndex(parameters,
+      if (Array.FindIndex(parameters,
         parameter => parameter.Name == "tooltip" && parameter.ParameterType == typeof(string)) < 0)
       {
         return false;
