@@ -79,7 +79,7 @@ internal static class ElriviaToggle
     internal static bool Setup(Harmony harmony)
     {
         // Without an installed and loaded instance there is nothing to switch.
-        if (!Chainloader.PluginInfos.TryGetValue("elrivia.ui", out PluginInfo info)
+        if (!Chainloader.PluginInfos.TryGetValue(VelviTraPlugin.ElriviaGuid, out PluginInfo info)
             || info.Instance == null)
             return false;
 

@@ -103,7 +103,7 @@ internal static class SharedPinIcons
                 }
             }
         }
-        if (entries.Count > NoKind)
+        if (entries.Count > 0)
         {
             view.InvokeRPC(RpcName, Write(entries));
         }

@@ -202,7 +202,7 @@ namespace VelviTra
 
       // only a chip at index 2 or more grows the list, and only while it is still one chip high;
       // the label then goes to (14, 202)
-      if (index + 1 > Columns && Mathf.Approximately(list.sizeDelta.y, ChipHeight))
+      if (index + 1 > Columns && Mathf.Approximately(list.sizeDelta.y, OneRowHeight))
       {
         list.sizeDelta = new Vector2(list.sizeDelta.x, TwoRowHeight);
         if (label != null)

@@ -15,7 +15,7 @@ namespace VelviTra;
 
 internal static class StyleButton
 {
-    static readonly Vector3[] corners = new Vector3[4];
+    static readonly Vector3[] corners = new Vector3[CornerCount];
 
     private const string FavoriteName = "Fav";
     private const float Width = 64f;
@@ -87,10 +87,10 @@ internal static class StyleButton
         // The star's own box, so the panel's stretched box cannot throw it off.
         fav.GetWorldCorners(corners);
 
-        rt.anchorMin = rt.anchorMax = new Vector2(0.5f, 0.5f);
+        rt.anchorMin = rt.anchorMax = new Vector2(Middle, Middle);
         // With a top-right pivot, setting position puts the button's top-right corner 6 star units
         // below the star's bottom-right corner, with their right edges aligned.
-        rt.pivot = new Vector2(1f, 1f);
+        rt.pivot = new Vector2(Full, Full);
         rt.sizeDelta = new Vector2(Width * sx, fav.rect.height * sy);
         rt.position = corners[BottomRightCorner] + Vector3.down * GapBelowFavorite * fav.lossyScale.y;
         rt.SetAsLastSibling();

@@ -30,7 +30,7 @@ namespace VelviTra
     [BepInDependency(ConfigSyncGuid, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency(DvergrAutomationGuid, BepInDependency.DependencyFlags.SoftDependency)]
     [BepInDependency(CraftyBoxesGuid, BepInDependency.DependencyFlags.SoftDependency)]
-    [BepInDependency("com.rossdwest.rossportals", BepInDependency.DependencyFlags.SoftDependency)]
+    [BepInDependency(RossPortalsMap.RossPortalsGuid, BepInDependency.DependencyFlags.SoftDependency)]
     public class VelviTraPlugin : BaseUnityPlugin
     {
         /// <summary>
