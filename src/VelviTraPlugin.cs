@@ -430,21 +430,21 @@ namespace VelviTra
                 if (!UpgradeStats.Setup(harmony))
                     Log.LogWarning("Elrivia UI has changed; ShowUpgradeChanges can't be used.");
             }
-            else if (Chainloader.PluginInfos.ContainsKey(ElriviaGuid))
+            else
                 Log.LogWarning("Elrivia UI has changed; WrapLongText and StyleButtonUnderFavorite can't be used.");
-            if (!VitalBars.Setup(harmony) && Chainloader.PluginInfos.ContainsKey(ElriviaGuid))
+            if (!VitalBars.Setup(harmony))
                 Log.LogWarning("Elrivia UI has changed; BarsLayout can't be used.");
             // The handler is subscribed only when Setup succeeded, so Refresh never runs for a
             // feature that isn't hooked.
             if (ChestPeekToggle.Setup(harmony))
                 ShowChestPeek.SettingChanged += delegate { ChestPeekToggle.Refresh(); };
-            else if (Chainloader.PluginInfos.ContainsKey(ElriviaGuid))
+            else
                 Log.LogWarning("Elrivia UI has changed; its chest peek can't be turned off.");
-            if (!ChestCrafting.Setup(harmony) && Chainloader.PluginInfos.ContainsKey(ElriviaGuid))
+            if (!ChestCrafting.Setup(harmony))
                 Log.LogWarning("Elrivia UI has changed; its crafting from chests can't be turned off.");
-            if (!AutomationToggle.Setup(harmony) && Chainloader.PluginInfos.ContainsKey(ElriviaGuid))
+            if (!AutomationToggle.Setup(harmony))
                 Log.LogWarning("Elrivia UI has changed; its automation can't be turned off.");
-            if (!GearRow.Setup(harmony) && Chainloader.PluginInfos.ContainsKey(ElriviaGuid))
+            if (!GearRow.Setup(harmony))
                 Log.LogWarning("Elrivia UI has changed; the equipment slots can't be moved below the inventory.");
             // As with the chest peek, the refresh handler exists only when the patch is in place.
             if (ToChestsToggle.Setup(harmony))
@@ -478,7 +478,7 @@ namespace VelviTra
                 // is applied once here by hand.
                 if (!ElriviaOn.Value) ElriviaToggle.Apply(false);
             }
-            else if (Chainloader.PluginInfos.ContainsKey(ElriviaGuid))
+            else
                 Log.LogWarning("Elrivia UI has changed; it can't be switched on and off from here.");
 
             // The tooltip layer is added whenever the overhaul is present, whether or not pinning
